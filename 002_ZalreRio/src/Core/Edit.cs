@@ -435,6 +435,7 @@ public static class Edit
             next.Start += delta;
             next.Length -= delta;
             if (next.HasSource && !next.Reverse) next.SourceIn += rate.FrameToSeconds(delta) * next.Speed;
+            ShiftKeys(next, -delta);
         }
         t.Sort();
         return true;

@@ -201,6 +201,12 @@ public sealed class Keyframe
     public int Ease { get; set; }
 }
 
+/// <summary>The values of <see cref="Keyframe.Ease"/>.</summary>
+public static class Interp
+{
+    public const int Linear = 0, Smooth = 1, Hold = 2;
+}
+
 public sealed class Effect
 {
     /// <summary>

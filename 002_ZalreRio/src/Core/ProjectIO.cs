@@ -185,7 +185,8 @@ public static class ProjectIO
                 long len = System.Math.Max(1, rate.SecondsToFrame((dout - src) / speed));
                 // Video and its audio share a fresh link id only when the asset has audio.
                 string? link = m.HasAudio ? System.Guid.NewGuid().ToString("N") : null;
-                v1.Clips.Add(new Clip { MediaId = m.Id, Name = m.Name,
+                if (m.Kind != MediaKind.Audio)
+                    v1.Clips.Add(new Clip { MediaId = m.Id, Name = m.Name,
                     Kind = m.Kind == MediaKind.Image ? ClipKind.Image : ClipKind.Video,
                     Start = t0, Length = len, SourceIn = src, Speed = speed, LinkId = link });
                 if (m.HasAudio)
