@@ -46,7 +46,7 @@ public interface ITimelineHost
 
     void SelectionChanged();
     /// <summary>Move the playhead. <paramref name="scrubbing"/>: during a drag (cheap path, no polish).</summary>
-    void SeekTo(long frame, bool scrubbing);
+    void SeekTo(long frame, bool scrubbing = false);
 
     /// <summary>Start a live edit whose end result is recorded once as an undo entry.</summary>
     void BeginLive(string name);
@@ -58,7 +58,7 @@ public interface ITimelineHost
     /// <summary>
     /// commit false cancels the live edit without an undo entry.
     /// </summary>
-    void EndLive(bool commit);
+    void EndLive(bool commit = true);
 
     /// <summary>Timeline structure changed (added/removed clips or tracks): rebuild and re-render.</summary>
     void TracksChanged();

@@ -134,6 +134,37 @@ public class SkyDialog : Window
     /// <summary>Adds a footer element on the LEFT side (e.g. a checkbox).</summary>
     public void AddFooterLeft(UIElement e) => _footerLeft.Children.Add(e);
 
+    /// <summary>Changes the header title (and the window title) after construction.</summary>
+    public void SetTitle(string title) { Title = title; _title.Text = title; }
+
+    private TextBlock? _footerText;
+    /// <summary>Muted text on the left of the footer (e.g. a brand line), added there on first set.</summary>
+    public string FooterText
+    {
+        get => _footerText?.Text ?? "";
+        set
+        {
+            if (_footerText is null) AddFooterLeft(_footerText = new TextBlock { Style = R<Style>("Muted"), VerticalAlignment = VerticalAlignment.Center });
+            _footerText.Text = value;
+        }
+    }
+
+    /// <summary>Sets <see cref="Body"/> to a hero row (an accent icon tile, a heading and an optional muted line)
+    /// over <paramref name="content"/>. <paramref name="icon"/> is an <see cref="Icons.Data"/> kind.</summary>
+    public void Hero(string icon, string heading, string? sub, UIElement content)
+    {
+        var tile = new Border { Width = 40, Height = 40, CornerRadius = new CornerRadius(10), Background = R<Brush>("AccentGradH"), VerticalAlignment = VerticalAlignment.Top,
+            Child = new Ico(icon, 20) { Foreground = Brushes.White } };
+        var text = new StackPanel { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        text.Children.Add(new TextBlock { Text = heading, FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = R<Brush>("Text") });
+        if (!string.IsNullOrEmpty(sub)) text.Children.Add(new TextBlock { Text = sub, Style = R<Style>("Muted"), Margin = new Thickness(0, 2, 0, 0), TextWrapping = TextWrapping.Wrap, MaxWidth = 480 });
+        var head = new StackPanel { Orientation = Orientation.Horizontal };
+        head.Children.Add(tile); head.Children.Add(text);
+        var p = new StackPanel();
+        p.Children.Add(head); p.Children.Add(content);
+        Body = p;
+    }
+
     /// <summary>
     /// Returns null when the key is missing or the resource is not a T.
     /// </summary>

@@ -502,6 +502,8 @@ public sealed class TimelineView : FrameworkElement
     long _dropFrame = -1, _dropLen;
     bool _alt, _ctrl;
     List<string> _moving = new();
+    /// <summary>The selection at marquee start (kept with Ctrl/Shift); the marquee adds to it.</summary>
+    HashSet<string> _marqueeBase = new();
 
     (Clip? clip, Row? row, bool l, bool r) HitClip(Point p)
     {
@@ -570,7 +572,7 @@ public sealed class TimelineView : FrameworkElement
         if (p.Y < RulerH && p.X >= HeaderW)
         {
             _drag = Drag.Scrub; CaptureMouse();
-            Host!.SeekTo(Math.Max(0, (long)Math.Round(FrameAtX(p.X))), live: true);
+            Host!.SeekTo(Math.Max(0, (long)Math.Round(FrameAtX(p.X))), scrubbing: true);
             return;
         }
         if (p.X < HeaderW) { HeaderClick(p); return; }
@@ -599,11 +601,12 @@ public sealed class TimelineView : FrameworkElement
                 // the clicked row.
                 foreach (var c in shift && row != null ? row.Track.Clips : S.AllClips) if (c.End > frame) Host!.Selection.Add(c.Id);
                 Host!.SelectionChanged(); InvalidateVisual(); break;
+            case EditTool.Type when clip == null && row != null: Host.DropEffect(GeneratorFormat, "Title", null, row.Track, frame); break;
             default:
                 if (clip == null)
                 {
                     if (!_ctrl && !shift) { Host!.Selection.Clear(); Host!.SelectionChanged(); }
-                    _drag = Drag.Marquee; _marquee = new Rect(p, p); CaptureMouse(); InvalidateVisual();
+                    _drag = Drag.Marquee; _marquee = new Rect(p, p); _marqueeBase = new(Host!.Selection); CaptureMouse(); InvalidateVisual();
                     break;
                 }
                 if (row!.Track.Locked) { Host!.Status(row.Track.Name + " is locked"); break; }
@@ -627,7 +630,7 @@ public sealed class TimelineView : FrameworkElement
                         // no drag starts.
                         if (edgeL) { right = clip; left = row.Track.Clips.FirstOrDefault(x => x.End == clip.Start); }
                         else if (edgeR) { left = clip; right = row.Track.Clips.FirstOrDefault(x => x.Start == clip.End); }
-                        if (left != null && right != null) { _anchorId = left.Id; _rollRightId = right.Id; _drag = Drag.Roll; Host.BeginLive("Rolling Edit"); CaptureMouse(); }
+                        if (left != null && right != null) { _anchorId = left.Id; _anchorStart = left.Start; _anchorEnd = left.End; _rollRightId = right.Id; _drag = Drag.Roll; Host.BeginLive("Rolling Edit"); CaptureMouse(); }
                         break;
                     // This guarded case must stay before the unguarded one below, so edge grabs
                     // trim instead of waiting to move.
@@ -692,9 +695,9 @@ public sealed class TimelineView : FrameworkElement
                 long sf = Math.Max(0, frame);
                 // Scrubbing snaps only while Shift is held, with a 12 px tolerance.
                 if (shift) sf = Core.Edit.Snap(sf, SnapPts(null), 12 / Ppf, out _);
-                Host!.SeekTo(sf, live: true); InvalidateVisual(); break;
+                Host!.SeekTo(sf, scrubbing: true); InvalidateVisual(); break;
             case Drag.Marquee:
-                _marquee = new Rect(_down, p); Host!.Selection.Clear();
+                _marquee = new Rect(_down, p); Host!.Selection.Clear(); Host.Selection.UnionWith(_marqueeBase);
                 foreach (var row in Rows()) foreach (var c in row.Track.Clips)
                         if (new Rect(X(c.Start), row.Top, X(c.End) - X(c.Start), row.Height).IntersectsWith(_marquee)) Host.Selection.Add(c.Id);
                 Host!.SelectionChanged(); InvalidateVisual(); break;
