@@ -601,6 +601,7 @@ public sealed class TimelineView : FrameworkElement
                 // the clicked row.
                 foreach (var c in shift && row != null ? row.Track.Clips : S.AllClips) if (c.End > frame) Host!.Selection.Add(c.Id);
                 Host!.SelectionChanged(); InvalidateVisual(); break;
+            // Type tool: a click on empty track space adds a title at that frame.
             case EditTool.Type when clip == null && row != null: Host.DropEffect(GeneratorFormat, "Title", null, row.Track, frame); break;
             default:
                 if (clip == null)
