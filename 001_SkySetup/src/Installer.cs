@@ -66,6 +66,10 @@ namespace SkySetup
         public static void Install(InstallOptions o, Action<double, string> report)
         {
             string exe = Path.Combine(o.Dir, "ZalreRio.exe");
+            // Uninstall removes the whole folder, so only a new or empty folder or an earlier
+            // install is taken.
+            if (Directory.Exists(o.Dir) && Directory.GetFileSystemEntries(o.Dir).Length > 0 && !File.Exists(exe))
+                throw new InvalidOperationException("The folder " + o.Dir + " holds other files. Choose an empty or new folder for ZalreRio.");
             report(0, "Unpacking files…");
             using (var s = typeof(Installer).Assembly.GetManifestResourceStream("payload.zip"))
             {
@@ -165,11 +169,12 @@ namespace SkySetup
                 Registry.CurrentUser.DeleteSubKeyTree(Classes + @"SystemFileAssociations\" + ext + @"\shell\" + Verb, false);
             Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
 
-            // timeout gives this process time to end; rmdir then takes the folder and the
-            // uninstaller in it.
+            // Started as this process exits: timeout gives it time to end, then rmdir takes the
+            // folder and the uninstaller in it. Through the shell, so cmd gets its own (hidden)
+            // console, which timeout needs.
             AppDomain.CurrentDomain.ProcessExit += (_, __) => Process.Start(new ProcessStartInfo("cmd.exe",
-                "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + dir + "\"")
-            { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
+                "/c timeout /t 3 /nobreak >nul & rmdir /s /q \"" + dir + "\"")
+            { UseShellExecute = true, WindowStyle = ProcessWindowStyle.Hidden, WorkingDirectory = Path.GetTempPath() });
             report(1, "Done");
         }
 
