@@ -244,7 +244,7 @@ public sealed class Compositor
             string id = "fx." + e.Id + "." + key;
             // A parameter falls back from the effect's stored value, to the registered default, to
             // 0. The keyframe track named fx.<id>.<key> then overrides it.
-            double dv = e.P.TryGetValue(key, out var v) ? v : Fx.Get(e.Type)?.Params.FirstOrDefault(q => q.Key == key).Default ?? 0;
+            double dv = e.P.TryGetValue(key, out var v) ? v : Fx.Get(e.Type)?.Params.FirstOrDefault(q => q.key == key).def ?? 0;
             return c.Value(id, local, dv);
         }, e.Color, fxSnap, W, H, k);
         // At near-full opacity the filtered snapshot is copied over instead of mixed.
@@ -256,7 +256,7 @@ public sealed class Compositor
     }
 
     /// <summary>Base pixel size of a clip's media at scale 1 (scaled to fit the sequence).</summary>
-    public static (double W, double H) BaseSize(Clip c, MediaItem? m, Sequence s, double k)
+    public static (double W, double H) BaseSize(Clip c, MediaItem? m, Sequence s, double k = 1)
     {
         int mw = m?.Width ?? s.Width, mh = m?.Height ?? s.Height;
         if (mw <= 0 || mh <= 0) (mw, mh) = (s.Width, s.Height);
@@ -370,7 +370,7 @@ public sealed class Compositor
                 Fx.Apply(e.Type, key =>
                 {
                     string id = "fx." + e.Id + ".";
-                    double dv = e.P.TryGetValue(key, out var v) ? v : Fx.Get(e.Type)?.Params.FirstOrDefault(q => q.Key == key).Default ?? 0;
+                    double dv = e.P.TryGetValue(key, out var v) ? v : Fx.Get(e.Type)?.Params.FirstOrDefault(q => q.key == key).def ?? 0;
                     return c.Value(id + key, local, dv);
                 }, e.Color, src!, sw, sh, k);
         }
