@@ -63,8 +63,8 @@ public static class Fx
 
     /// <summary>
     /// Keys on chroma (BT.601 Cb/Cr) and not on brightness, so a lighter or darker part of the screen
-    /// still lands near the key. The distance
-    /// is measured in units of the key colour's own chroma, so a grey (distance 1) always stays.
+    /// still lands near the key. The distance is measured in units of the key colour's own chroma,
+    /// so a grey (distance 1) always stays.
     /// Below similarity a pixel is removed, above similarity + softness it is kept, and in between
     /// its alpha ramps up.
     /// </summary>
