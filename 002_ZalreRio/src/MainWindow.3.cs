@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using ZalreRio.Core;
-using ZalreRio.Effects;
 using ZalreRio.Render;
 using ZalreRio.UI;
 using static ZalreRio.UI.UIx;
@@ -115,7 +114,7 @@ public partial class MainWindow : Window, UI.ITimelineHost
         {
             // A fresh quiet project always exists before any startup file is opened, so Seq has a
             // sequence to work on.
-            NewProject(quiet: true);
+            NewProject(silent: true);
             var args = App.StartupFiles;
             // The first .skyedit argument wins, checked without regard to case; other files are
             // then ignored instead of imported alongside it.
@@ -170,7 +169,7 @@ public partial class MainWindow : Window, UI.ITimelineHost
             while (P.Media.Any(m => !m.Rt.Ready && !m.Missing && !m.Rt.Status.StartsWith("Couldn't"))) await Task.Delay(200);
             line("prepared");
             // First throws when no sample is a video with audio; the catch then logs FAIL.
-            var img = P.Media.First(m => m.Kind == Core.ClipKind.Video && m.HasAudio);
+            var img = P.Media.First(m => m.Kind == Core.MediaKind.Video && m.HasAudio);
             InsertAtPlayhead(img);
             line($"inserted: clips={Seq.AllClips.Count()} dur={Seq.Duration}");
             SeekTo(Seq.Duration / 2, false);
@@ -178,8 +177,8 @@ public partial class MainWindow : Window, UI.ITimelineHost
             line($"razor: clips={Seq.AllClips.Count()}");
             // Transition, title and undo/redo run in order on the clips from the razor cut, so
             // each log line's clip count reflects the step before it.
-            ApplyTransitionToSelection(DefaultVideoTransition);
-            AddGenerator("Title");
+            ApplyTransitionToSelection(DefaultVideoTransition, false);
+            AddGenerator("Title", null, Playhead);
             line($"title: clips={Seq.AllClips.Count()}");
             Undo(); Redo();
             line($"undo/redo ok: clips={Seq.AllClips.Count()}");
@@ -214,7 +213,7 @@ public partial class MainWindow : Window, UI.ITimelineHost
         file.Items.Add(recent);
         // SubmenuOpened bubbles up from nested submenus, so the Source check rebuilds Recent only
         // when File itself opens.
-        file.SubmenuOpened += (_, e) => { if (e.Source == file) BuildRecent(); };
+        file.SubmenuOpened += (_, e) => { if (e.Source == file) { recent.Items.Clear(); foreach (var r in Recent()) { var path = r; recent.Items.Add(Item(Path.GetFileName(path), () => OpenProject(path))); } if (recent.Items.Count == 0) recent.Items.Add(new MenuItem { Header = "No recent projects", IsEnabled = false }); } };
         file.Items.Add(Item("Home", () => ShowHome(), null, "home"));
         file.Items.Add(new Separator());
         file.Items.Add(Item("Save", () => Save(), "Ctrl+S", "save"));
@@ -229,7 +228,7 @@ public partial class MainWindow : Window, UI.ITimelineHost
             Directory.CreateDirectory(AutosaveDir);
             Process.Start(new ProcessStartInfo("explorer.exe", "\"" + AutosaveDir + "\"") { UseShellExecute = true });
         }));
-        file.Items.Add(Item("Clean Media Cache…", () => ShowHome("Cache", "... media prep cache")));
+        file.Items.Add(Item("Clean Media Cache…", () => MenuClean_Click(null, null)));
         file.Items.Add(new Separator());
         file.Items.Add(Item("Exit", Close));
 
@@ -239,99 +238,98 @@ public partial class MainWindow : Window, UI.ITimelineHost
         edit.SubmenuOpened += (_, e) =>
         {
             if (e.Source != edit) return;
-            BuildClipboard();
+            foreach (var mi in edit.Items.OfType<MenuItem>()) mi.IsEnabled = mi.Header as string switch { "Paste" or "Paste Insert" => _clipboard.Count > 0, "Cut" or "Copy" or "Clear" => Selection.Count > 0, _ => true };
             // These headers are found by position, so Undo and Redo must stay the first two items
             // of Edit.
-            if (edit.Items[0] is MenuItem u) u.Header = _hist.UndoLabel == null ? "Undo" : "Undo " + _hist.UndoLabel;
-            if (edit.Items[1] is MenuItem r) r.Header = _hist.RedoLabel == null ? "Redo" : "Redo " + _hist.RedoLabel;
+            if (edit.Items[0] is MenuItem u) u.Header = _hist.UndoName == null ? "Undo" : "Undo " + _hist.UndoName;
+            if (edit.Items[1] is MenuItem r) r.Header = _hist.RedoName == null ? "Redo" : "Redo " + _hist.RedoName;
         };
         edit.Items.Add(new Separator());
         edit.Items.Add(Item("Cut", Cut, "Ctrl+X"));
         edit.Items.Add(Item("Copy", Copy, "Ctrl+C", "duplicate"));
         edit.Items.Add(Item("Paste", () => Paste(false), "Ctrl+V", "paste"));
         edit.Items.Add(Item("Paste Insert", () => Paste(true), "Ctrl+Shift+V"));
-        edit.Items.Add(Item("Clear", () => Clear(), "Delete", "trash"));
-        edit.Items.Add(Item("Ripple Delete", () => RippleDelete(), "Shift+Delete"));
+        edit.Items.Add(Item("Clear", () => DeleteSelection(false), "Delete", "trash"));
+        edit.Items.Add(Item("Ripple Delete", () => DeleteSelection(true), "Shift+Delete"));
         edit.Items.Add(new Separator());
-        edit.Items.Add(Item("Select All", () => SelectAll(), "Ctrl+A", "selectall"));
+        edit.Items.Add(Item("Select All", () => { foreach (var c in Seq.AllClips) Selection.Add(c.Id); SelectionChanged(); }, "Ctrl+A", "selectall"));
         edit.Items.Add(Item("Deselect All", () => { Selection.Clear(); SelectionChanged(); }, "Ctrl+Shift+A", "deselect"));
         edit.Items.Add(new Separator());
-        edit.Items.Add(Item("Keyboard Shortcuts", () => ShowShortcuts(), "F1", "keyboard"));
+        edit.Items.Add(Item("Keyboard Shortcuts", () => Dialogs.ShowShortcuts(this), "F1", "keyboard"));
 
         var clip = TopMenu("Clip");
         clip.Items.Add(Item("Speed / Duration…", SpeedDialog, "Ctrl+R", "speed"));
-        clip.Items.Add(Item("Reverse", () => Reverse()));
+        clip.Items.Add(Item("Reverse", () => { var c = PrimarySelected; if (c != null) SetSpeed(c.Speed, !c.Reverse, true); }));
         clip.Items.Add(Item("Add Frame Hold", FrameHold, "Shift+F"));
         clip.Items.Add(Item("Enable", ToggleEnable, "Shift+E"));
         clip.Items.Add(Item("Link / Unlink", ToggleLink, "Ctrl+L", "link"));
         clip.Items.Add(new Separator());
-        clip.Items.Add(Item("Scale to Frame Size", () => ScaleToFrame(false), null, "fit"));
-        clip.Items.Add(Item("Fill Frame", () => ScaleToFrame(true)));
-        clip.Items.Add(Item("Audio Fade In", () => FadeSelection(true)));
-        clip.Items.Add(Item("Audio Fade Out", () => FadeSelection(false)));
+        clip.Items.Add(Item("Scale to Frame Size", () => FitClip(false), null, "fit"));
+        clip.Items.Add(Item("Fill Frame", () => FitClip(true)));
+        clip.Items.Add(Item("Audio Fade In", () => AudioFade(true)));
+        clip.Items.Add(Item("Audio Fade Out", () => AudioFade(false)));
         clip.Items.Add(new Separator());
-        clip.Items.Add(Item("Nudge Left", () => NudgeSelection(-1), "Alt+Left"));
-        clip.Items.Add(Item("Nudge Right", () => NudgeSelection(1), "Alt+Right"));
+        clip.Items.Add(Item("Nudge Left", () => Nudge(-1), "Alt+Left"));
+        clip.Items.Add(Item("Nudge Right", () => Nudge(1), "Alt+Right"));
         clip.Items.Add(Item("Match Frame", MatchFrame, "F"));
 
         var sq = TopMenu("Sequence");
-        sq.Items.Add(Item("Sequence Settings…", () => SequenceSettings(), null, "sliders"));
+        sq.Items.Add(Item("Sequence Settings…", () => SequenceSettings(Seq), null, "sliders"));
         sq.Items.Add(Item("New Sequence…", NewSequence, null, "sequence"));
         sq.Items.Add(new Separator());
         sq.Items.Add(Item("Add Edit", () => AddEdit(), "Ctrl+K", "razor"));
-        sq.Items.Add(Item("Add Edit to All Tracks", () => AddEditToAll(), "Ctrl+Shift+K"));
-        sq.Items.Add(Item("Ripple Trim Previous Edit to Playhead", () => QWTrim(true), "Q"));
-        sq.Items.Add(Item("Ripple Trim Next Edit to Playhead", () => QWTrim(false), "W"));
-        sq.Items.Add(Item("Apply Default Video Transition", () => ApplyTransitionToSelection(DefaultVideoTransition), "Ctrl+D", "transition"));
-        sq.Items.Add(Item("Apply Default Audio Transition", () => ApplyTransitionToSelection(DefaultAudioTransition), "Ctrl+Shift+D"));
+        sq.Items.Add(Item("Add Edit to All Tracks", () => AddEdit(true), "Ctrl+Shift+K"));
+        sq.Items.Add(Item("Ripple Trim Previous Edit to Playhead", () => RippleTrimToPlayhead(true), "Q"));
+        sq.Items.Add(Item("Ripple Trim Next Edit to Playhead", () => RippleTrimToPlayhead(false), "W"));
+        sq.Items.Add(Item("Apply Default Video Transition", () => ApplyTransitionToSelection(DefaultVideoTransition, false), "Ctrl+D", "transition"));
+        sq.Items.Add(Item("Apply Default Audio Transition", () => ApplyTransitionToSelection(DefaultAudioTransition, true), "Ctrl+Shift+D"));
         sq.Items.Add(new Separator());
-        sq.Items.Add(Item("Lift", () => Lift(), ";", "lift"));
-        // Extract shares RippleDelete, so both remove the selection and close the gap.
-        sq.Items.Add(Item("Extract", () => RippleDelete(), "'", "extract"));
+        sq.Items.Add(Item("Lift", () => LiftExtract(false), ";", "lift"));
+        sq.Items.Add(Item("Extract", () => LiftExtract(true), "'", "extract"));
         sq.Items.Add(Item("Close All Gaps", CloseAllGaps));
         sq.Items.Add(new Separator());
         sq.Items.Add(Item("Snap in Timeline", ToggleSnap, "S", "magnet"));
-        sq.Items.Add(Item("Add Video Track", () => Mutate("Add Video Track", s => s.Add(TrackKind.Video))));
-        sq.Items.Add(Item("Add Audio Track", () => Mutate("Add Audio Track", s => s.Add(TrackKind.Audio))));
+        sq.Items.Add(Item("Add Video Track", () => Do("Add Video Track", () => { Edit.AddTrack(Seq, TrackKind.Video); return true; })));
+        sq.Items.Add(Item("Add Audio Track", () => Do("Add Audio Track", () => { Edit.AddTrack(Seq, TrackKind.Audio); return true; })));
         sq.Items.Add(Item("Delete Empty Tracks", DeleteEmptyTracks));
 
         var markers = TopMenu("Markers");
         markers.Items.Add(Item("Mark In", MarkIn, "I", "markin"));
         markers.Items.Add(Item("Mark Out", MarkOut, "O", "markout"));
         markers.Items.Add(Item("Mark Clip", MarkClip, "X"));
-        markers.Items.Add(Item("Go to In", () => Seek(Seq.InPoint), "Shift+I", "gotoin"));
-        markers.Items.Add(Item("Go to Out", () => Seek(Seq.OutPoint), "Shift+O", "gotoout"));
-        markers.Items.Add(Item("Clear In and Out", () => ClearInOut(), "Ctrl+Shift+X"));
+        markers.Items.Add(Item("Go to In", () => { if (Seq.InPoint is long i) SeekTo(i); }, "Shift+I", "gotoin"));
+        markers.Items.Add(Item("Go to Out", () => { if (Seq.OutPoint is long o) SeekTo(o); }, "Shift+O", "gotoout"));
+        markers.Items.Add(Item("Clear In and Out", () => Do("Clear In/Out", () => { Seq.OutPoint = Seq.InPoint = null; return true; }), "Ctrl+Shift+X"));
         markers.Items.Add(new Separator());
         markers.Items.Add(Item("Add Marker", AddMarker, "M", "marker"));
-        markers.Items.Add(Item("Go to Next Marker", () => SeekMarker(1), "Shift+M"));
-        markers.Items.Add(Item("Go to Previous Marker", () => SeekMarker(-1), "Ctrl+Shift+M"));
-        markers.Items.Add(Item("Clear All Markers", () => Mutate("Clear Markers", s => s.Markers.Clear())));
+        markers.Items.Add(Item("Go to Next Marker", () => JumpMarker(true), "Shift+M"));
+        markers.Items.Add(Item("Go to Previous Marker", () => JumpMarker(false), "Ctrl+Shift+M"));
+        markers.Items.Add(Item("Clear All Markers", () => Do("Clear Markers", () => { if (Seq.Markers.Count == 0) return false; Seq.Markers.Clear(); return true; })));
 
         var view = TopMenu("View");
         var res = new MenuItem { Header = "Playback Resolution" };
         view.Items.Add(res);
         // The resolution submenu is rebuilt each time View opens; the Source check ignores events
         // bubbled from its own children.
-        view.SubmenuOpened += (_, e) => { if (e.Source == view) BuildResMenu(); };
-        view.Items.Add(Item("Safe Margins", () => _progMon.Preview.ShowSafeMargins = !_progMon.Preview.ShowSafeMargins, null, "safe"));
-        view.Items.Add(Item("Loop Playback", () => _prog.Loop = !_prog.Loop, null, "loop"));
+        view.SubmenuOpened += (_, e) => { if (e.Source == view) { res.Items.Clear(); foreach (MenuItem m in ResolutionMenu().Items.OfType<MenuItem>().ToList()) { ((ContextMenu)m.Parent)?.Items.Remove(m); res.Items.Add(m); } } };
+        view.Items.Add(Item("Safe Margins", () => { _progMon.View.SafeMargins = !_progMon.View.SafeMargins; _progMon.View.InvalidateVisual(); }, null, "safe"));
+        view.Items.Add(Item("Loop Playback", () => _prog.LoopPlayback = !_prog.LoopPlayback, null, "loop"));
         view.Items.Add(Item("Maximize Program Monitor", ToggleMaximizeMonitor, "`", "fullscreen"));
         view.Items.Add(new Separator());
         // Each zoom step scales pixels per frame by 1.4, so Zoom In then Zoom Out returns to the
         // start value.
-        view.Items.Add(Item("Zoom In", () => { var tl = ActiveTimeline(); tl.PixelsPerFrame *= 1.4; }, "="));
-        view.Items.Add(Item("Zoom Out", () => { var tl = ActiveTimeline(); tl.PixelsPerFrame /= 1.4; }, "-"));
-        view.Items.Add(Item("Zoom to Fit", () => ActiveTimeline().FitToWindow(), "\\"));
+        view.Items.Add(Item("Zoom In", () => { _timeline.ZoomAround(1.4, Math.Clamp(_timeline.X(Playhead), 172, _timeline.ActualWidth)); _zoomSync(); }, "="));
+        view.Items.Add(Item("Zoom Out", () => { _timeline.ZoomAround(1 / 1.4, Math.Clamp(_timeline.X(Playhead), 172, _timeline.ActualWidth)); _zoomSync(); }, "-"));
+        view.Items.Add(Item("Zoom to Fit", () => { _timeline.ZoomToFit(); _zoomSync(); }, "\\"));
 
         var help = TopMenu("Help");
-        help.Items.Add(Item("Keyboard Shortcuts", () => ShowShortcuts(), "F1", "keyboard"));
+        help.Items.Add(Item("Keyboard Shortcuts", () => Dialogs.ShowShortcuts(this), "F1", "keyboard"));
         help.Items.Add(Item("Open Log Folder", () =>
         {
             Directory.CreateDirectory(App.LogDir);
             Process.Start(new ProcessStartInfo("explorer.exe", "\"" + App.LogDir + "\"") { UseShellExecute = true });
         }));
-        help.Items.Add(Item("About ZalreRio", () => About(), null, "info"));
+        help.Items.Add(Item("About ZalreRio", () => Dialogs.About(this), null, "info"));
 
         MenuItem TopMenu(string text)
         {

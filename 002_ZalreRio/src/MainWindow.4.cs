@@ -155,9 +155,8 @@ namespace ZalreRio
             return true;
         }
 
-        void Menu_Export(MenuItem after)
+        async void ExportFrame()
         {
-            after.Click += async (a, e) =>
             {
                 if (Seq == null) return;
                 // The project and sequence are captured together with the playhead before the
@@ -190,7 +189,7 @@ namespace ZalreRio
                     Status($"Saved frame {System.IO.Path.GetFileName(dlg.FileName)} ({s.Width}×{s.Height})");
                 }
                 catch (Exception ex) { App.Log(ex); SkyDialog.Alert(this, "Export frame", ex.Message); }
-            };
+            }
         }
     }
 }

@@ -13,7 +13,7 @@ namespace ZalreRio;
 public partial class MainWindow
 {
 	// ---- ITimelineHost + canvas drag/drag helpers ----
-	public void DropMedia(IList<MediaItem> items, Track track, long frame, bool insert)
+	public void DropMedia(IList<MediaItem> items, Track track, long frame, bool insert = false)
 	{
 		if (items.Count == 0 || track == null) return;
 		if (!MatchSequenceIfEmpty(items[0])) return;
@@ -54,7 +54,7 @@ public partial class MainWindow
 		SelectionChanged();
 	}
 
-	public async void DropEffect(string format, string type, Clip clip, Track track, long frame)
+	public async void DropEffect(string format, string type, Clip? clip, Track? track, long frame)
 	{
 		switch (format)
 		{
@@ -91,7 +91,7 @@ public partial class MainWindow
 		var m = new ContextMenu();
 		m.Items.Add(UIx.Item("Cut", Cut, "Ctrl+X"));
 		m.Items.Add(UIx.Item("Copy", Copy, "Ctrl+C"));
-		m.Items.Add(UIx.Item("Clear", () => DeleteSelection(), "Delete", "trash"));
+		m.Items.Add(UIx.Item("Clear", () => DeleteSelection(false), "Delete", "trash"));
 		m.Items.Add(UIx.Item("Ripple Delete", () => DeleteSelection(true), "Shift+Del"));
 		m.Items.Add(new System.Windows.Controls.Separator());
 		m.Items.Add(UIx.Item(c.Enabled ? "Disable" : "Enable", ToggleEnable, "Shift+E"));

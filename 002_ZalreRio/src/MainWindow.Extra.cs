@@ -399,7 +399,7 @@ public partial class MainWindow
     }
 
     /// <summary>Ripple Insert (or Overwrite when <paramref name="overwrite"/> is true) at the playhead, then move the playhead past the new clips.</summary>
-    public void InsertAtPlayhead(MediaItem m, bool overwrite)
+    public void InsertAtPlayhead(MediaItem m, bool overwrite = false)
     {
         var (v, a) = TargetTracks();
         if (!MatchSequenceIfEmpty(m)) return;

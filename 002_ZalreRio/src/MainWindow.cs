@@ -21,7 +21,7 @@ public partial class MainWindow : ITimelineHost
         return Seq.AllClips.Where(c => Selection.Contains(c.Id)).ToList();
     }
 
-    void AddEdit(bool allTracks)
+    void AddEdit(bool allTracks = false)
     {
         // Playhead is read once before Do so the razor frame cannot shift while the edit runs.
         long f = Playhead;

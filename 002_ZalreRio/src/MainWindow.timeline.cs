@@ -7,7 +7,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using ZalreRio.Core;
-using ZalreRio.Playback;
 using ZalreRio.UI;
 
 namespace ZalreRio;
@@ -153,7 +152,7 @@ public partial class MainWindow
             // loop's final value.
             int idx = i;
             m.Items.Add(UIx.Item(names[i] + (i == 0 ? "  (" + AutoDivisorName() + ")" : ""),
-                () => { _previewMode = idx; ApplyPreviewResolution(); }, check: _previewMode == i));
+                () => { _previewMode = idx; ApplyPreviewResolution(); }, isChecked: _previewMode == i));
         }
         return m;
     }
@@ -238,7 +237,7 @@ public partial class MainWindow
     {
         if (Seq == null) return;
         var (proj, seq) = Snapshot();
-        _prog.SetContent(proj, seq, keepPlayhead: false);
+        _prog.SetContent(proj, seq, clearCache: false);
     }
 
     // A parameter tweak while playing or scrubbing: mark the project dirty, redraw the
@@ -435,7 +434,7 @@ public partial class MainWindow
         }
     }
 
-    public void SeekTo(long frame, bool scrubbing)
+    public void SeekTo(long frame, bool scrubbing = false)
     {
         var seq = Seq;
         if (seq == null) return;
@@ -483,7 +482,7 @@ public partial class MainWindow
         LiveRefresh();
     }
 
-    public void EndLive(bool commit)
+    public void EndLive(bool commit = true)
     {
         if (_liveBase == null) return;
         // A drag that never applied a step leaves no history entry. Cancelling restores the

@@ -44,14 +44,14 @@ public partial class MainWindow : Window, ITimelineHost
     public void Undo()
     {
         if (!_hist.CanUndo) { Status("Nothing to undo"); return; }
-        var s = _hist.Undo(ProjectIO.Serialize(P, autosave: false), out var why);
+        var s = _hist.Undo(ProjectIO.Serialize(P), out var why);
         Restore(s); Changed(); Status("Undo " + why);
     }
 
     public void Redo()
     {
         if (!_hist.CanRedo) { Status("Nothing to redo"); return; }
-        var s = _hist.Redo(ProjectIO.Serialize(P, autosave: false), out var why);
+        var s = _hist.Redo(ProjectIO.Serialize(P), out var why);
         Restore(s); Changed(); Status("Redo " + why);
     }
 
@@ -59,7 +59,7 @@ public partial class MainWindow : Window, ITimelineHost
     public void UndoSteps(int steps)
     {
         if (steps <= 0) return;
-        var cur = ProjectIO.Serialize(P, autosave: false);
+        var cur = ProjectIO.Serialize(P);
         string last = null;
         for (int i = 0; i < steps && _hist.CanUndo; i++)
         {
@@ -166,8 +166,8 @@ public partial class MainWindow : Window, ITimelineHost
             case Key.F when shift: FrameHold(); break;
             case Key.F: MatchFrame(); break;
             // Ripple-trim to playhead
-            case Key.Q: RippleTrimToPlayhead(start: true);   break;
-            case Key.W: RippleTrimToPlayhead(start: false);  break;
+            case Key.Q: RippleTrimToPlayhead(head: true);   break;
+            case Key.W: RippleTrimToPlayhead(head: false);  break;
             case Key.Delete:
             case Key.Back: DeleteSelection(shift); break;
 

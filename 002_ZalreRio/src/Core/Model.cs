@@ -388,6 +388,8 @@ public sealed class Sequence
     /// </summary>
     [JsonIgnore] public long Duration => Tracks.SelectMany(t => t.Clips).Select(c => c.End).DefaultIfEmpty(0).Max();
     [JsonIgnore] public IEnumerable<Clip> AllClips => Tracks.SelectMany(t => t.Clips);
+    /// <summary>One line for headers: name, frame size and rate.</summary>
+    [JsonIgnore] public string Summary => $"{Name}  ·  {Width}×{Height}  ·  {Rate} fps";
     public Track? TrackOf(Clip c) => Tracks.FirstOrDefault(t => t.Clips.Contains(c));
     public Clip? Find(string id) => AllClips.FirstOrDefault(c => c.Id == id);
 

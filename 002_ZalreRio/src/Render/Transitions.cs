@@ -3,16 +3,16 @@ using System.Linq;
 namespace ZalreRio.Render;
 
 // Transition library — the single source of truth for the Transition dropdown and
-// the per-transition settings panel. type = the string stored in Transition.Type
-// (also the engine discriminator); display = the friendly label; audio = an audio-
+// the per-transition settings panel. Type = the string stored in Transition.Type
+// (also the engine discriminator); Name = the friendly label; Audio = an audio-
 // crossfade curve (no adjustable settings).
 public static class Transitions
 {
     /// <summary>
-    /// Entries with audio set to true are crossfade curves and have no settings panel. The order of
+    /// Entries with Audio set to true are crossfade curves and have no settings panel. The order of
     /// this array is the order the dropdown lists them in.
     /// </summary>
-    public static readonly (string type, string display, bool audio)[] All =
+    public static readonly (string Type, string Name, bool Audio)[] All =
     {
         ("CrossDissolve",  "Cross Dissolve",  false),
         ("DipToBlack",     "Dip to Black",    false),
@@ -29,8 +29,8 @@ public static class Transitions
     };
 
     /// <summary>
-    /// An unknown type matches no entry, so the default tuple has a null display and the raw type
+    /// An unknown type matches no entry, so the default tuple has a null Name and the raw type
     /// string is returned. A null type gives null back.
     /// </summary>
-    public static string Name(string type) => All.FirstOrDefault(t => t.type == type).display ?? type;
+    public static string Name(string type) => All.FirstOrDefault(t => t.Type == type).Name ?? type;
 }

@@ -174,12 +174,12 @@ public sealed class EffectControls : DockPanel
             var sec = Section(isIn ? "Transition In" : "Transition Out", isIn ? "trin" : "trout");
             bool audio = c.Kind == ClipKind.Audio;
             var types = Render.Transitions.All.Where(t => t.Audio == audio).ToList();
-            var combo = new ComboBox { Width = 170, ItemsSource = types.Select(t => t.Label).ToList(), SelectedItem = Render.Transitions.Name(tr.Type) };
+            var combo = new ComboBox { Width = 170, ItemsSource = types.Select(t => t.Name).ToList(), SelectedItem = Render.Transitions.Name(tr.Type) };
             combo.SelectionChanged += (_, _) =>
             {
-                // If the chosen label matches no entry, the tuple default gives a null Name, and
+                // If the chosen label matches no entry, the tuple default gives a null Type, and
                 // the action below treats that as a no-op.
-                var type = types.FirstOrDefault(x => x.Label == combo.SelectedItem as string).Name;
+                var type = types.FirstOrDefault(x => x.Name == combo.SelectedItem as string).Type;
                 W.Do("Transition Type", () =>
                 { var t = (isIn ? C?.In : C?.Out); if (t == null || type == null || t.Type == type) return false; t.Type = type; return true; });
             };

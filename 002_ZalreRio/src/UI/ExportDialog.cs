@@ -64,22 +64,13 @@ namespace ZalreRio.UI
         /// <summary>Output path of a completed export.</summary>
         public string Result;
 
-        public ExportDialog(Project p)
+        public ExportDialog(Window owner, Project p, Sequence s, string? projectPath) : base(owner, "Export")
         {
             _p = p;
-            _s = p.ActiveSequence;
-            // Without an active sequence there is nothing to export, so the dialog closes
-            // immediately. The fields that are not assigned stay null.
-            if (_s == null)
-            {
-                DialogResult = false;
-                Close();
-                return;
-            }
-            var s = _s;
+            _s = s;
 
-            _e = IncomingPlan.Shape(_s, p.ExportDefaults);
-            _e.Path = p.PickOutputName(p.ActiveSequence?.Name ?? "Export");
+            _e = IncomingPlan.Shape(_s, new ExportSettings());
+            _e.Path = PickOutputName(projectPath, s.Name + _e.Extension);
             SetTitle("Export");
             FooterText = "SkyEditing Master";
             _exportBtn = AddButton("Export", true, Start);
@@ -95,11 +86,11 @@ namespace ZalreRio.UI
                 if (_running) { e.Cancel = true; _cts?.Cancel(); }
             };
 
-            _preset = Drop(Presets, v => v.Label);
-            _format = Drop(Formats, f => f.Label);
+            _preset = Combo(Presets, v => v.Label);
+            _format = Combo(Formats, f => f.Label);
             // A default format not found in Formats falls back to the first entry.
             _format.SelectedIndex = Math.Max(0, Array.FindIndex(Formats, f => f.Format == _e.Format));
-            _size = Drop(Dialogs.SizePresets, x => x.Label);
+            _size = Combo(Dialogs.SizePresets.Prepend((Name: "Match sequence", W: 0, H: 0)).ToArray(), x => x.Name);
             _size.SelectedIndex = 0;
             // Index 0 of _size means "match the sequence", so the entries of Dialogs.SizePresets
             // are shifted by one. Item i maps to SizePresets[i - 1].
@@ -110,26 +101,28 @@ namespace ZalreRio.UI
                 else if (i > 0 && i <= Dialogs.SizePresets.Length) { _w.Text = Dialogs.SizePresets[i - 1].W.ToString(); _h.Text = Dialogs.SizePresets[i - 1].H.ToString(); }
                 Update();
             };
-            _range = Drop(new[] { "Whole sequence", "In → Out range" });
-            _range.SelectedIndex = p.ActiveSequence.InPoint is not null && p.ActiveSequence.OutPoint is not null ? 1 : 0;
-            _path = new TextBox { Text = _e.Path, VerticalAlignment = VerticalAlignment.Center, Style = (Style)Application.Current.Resources["Text"] };
+            _range = Combo(new[] { "Whole sequence", "In → Out range" });
+            _range.SelectedIndex = s.InPoint is not null && s.OutPoint is not null ? 1 : 0;
+            _path = new TextBox { Text = _e.Path, VerticalAlignment = VerticalAlignment.Center };
             _w = N(_e.Width); _h = N(_e.Height);
             _w.TextChanged += (_, _) => Update();
             _h.TextChanged += (_, _) => Update();
 
             _quality = new Slider { Minimum = 1, Maximum = 100, Value = _e.Quality, TickFrequency = 25, Width = 230, VerticalAlignment = VerticalAlignment.Center };
             var qlabel = new TextBlock { Foreground = UIx.R<Brush>("Text"), FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+            void QualityLabel() => qlabel.Text = _quality.Value >= 90 ? "Maximum" : _quality.Value >= 75 ? "High" : _quality.Value >= 50 ? "Medium" : "Small file";
             _quality.ValueChanged += (_, _) =>
             {
-                qlabel.Text = _quality.Value >= 90 ? "Maximum" : _quality.Value >= 75 ? "High" : _quality.Value >= 50 ? "Medium" : "Small file";
+                QualityLabel();
                 Update();
             };
+            QualityLabel();
             _bitrate = N(_e.BitrateMbps, 7, "F1");
             _bitrate.TextChanged += (_, _) => Update();
-            _gpu = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
+            _gpu = new CheckBox { VerticalAlignment = VerticalAlignment.Center, IsChecked = _e.UseGpu };
             _gpu.Click += (_, _) => Update();
 
-            var browse = new Button { Content = Icons.Browse, Style = (Style)Application.Current.Resources["IconButton"], ToolTip = "Choose output file" };
+            var browse = new Button { Content = new Ico("folder", 16), Style = (Style)Application.Current.Resources["IconBtn"], ToolTip = "Choose output file" };
             browse.Click += (_, _) =>
             {
                 var dlg = new Microsoft.Win32.SaveFileDialog
@@ -204,7 +197,7 @@ namespace ZalreRio.UI
             var holder = new StackPanel();
             holder.Children.Add(_settings);
             holder.Children.Add(_progressView);
-            Hero(Icons.Export, "Output settings", s.Summary, holder);
+            Hero("export", "Output settings", s.Summary, holder);
             Update();
         }
 
@@ -213,6 +206,21 @@ namespace ZalreRio.UI
             foreach (char c in Path.GetInvalidFileNameChars()) n = n.Replace(c, '_');
             return n;
         }
+
+        /// <summary>The default output file: the name made safe, in the project's folder, or in Videos for an unsaved project.</summary>
+        private static string PickOutputName(string? projectPath, string fileName)
+        {
+            string? dir = projectPath != null ? Path.GetDirectoryName(projectPath) : null;
+            return Path.Combine(string.IsNullOrEmpty(dir) ? Environment.GetFolderPath(Environment.SpecialFolder.MyVideos) : dir, MakeSafe(fileName));
+        }
+
+        /// <summary>A numeric field showing <paramref name="value"/> as invariant-culture text.</summary>
+        private static TextBox N(double value, int maxLength = 5, string format = "0")
+            => new TextBox { Text = value.ToString(format, System.Globalization.CultureInfo.InvariantCulture), MaxLength = maxLength, VerticalAlignment = VerticalAlignment.Center };
+
+        /// <summary>A drop-down listing label(item) for each item (the item's text without one), nothing selected.</summary>
+        private static ComboBox Combo<T>(T[] items, Func<T, string>? label = null)
+            => new ComboBox { ItemsSource = items.Select(x => label != null ? label(x) : x?.ToString() ?? "").ToList() };
 
         private static string SafeDir(string p)
         {

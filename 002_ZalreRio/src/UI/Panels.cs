@@ -35,9 +35,9 @@ public sealed class EffectsPanel : DockPanel
             sections.Add(("Video Effects · " + g.Key,
                 g.Select(f => (f.Name, "SkyEditEffect", f.Type, "fx")).ToList()));
         sections.Add(("Video Transitions",
-            Transitions.All.Where(t => !t.audio).Select(t => (t.name, "SkyEditTransition", t.type, "transition")).ToList()));
+            Transitions.All.Where(t => !t.Audio).Select(t => (t.Name, "SkyEditTransition", t.Type, "transition")).ToList()));
         sections.Add(("Audio Transitions",
-            Transitions.All.Where(t => t.audio).Select(t => (t.name, "SkyEditTransition", t.type, "volume")).ToList()));
+            Transitions.All.Where(t => t.Audio).Select(t => (t.Name, "SkyEditTransition", t.Type, "volume")).ToList()));
         sections.Add(("Generators", new global::System.Collections.Generic.List<(string name, string kind, string arg, string icon)>
         {
             ("Title", "SkyEditGenerator", "Title", "title"),
@@ -116,7 +116,7 @@ public sealed class EffectsPanel : DockPanel
                     var menu = new ContextMenu();
                     // First throws if the type is not in Transitions.All; here it always is, since
                     // the row came from that list.
-                    bool audio = Transitions.All.First(x => x.type == arg).audio;
+                    bool audio = Transitions.All.First(x => x.Type == arg).Audio;
                     menu.Items.Add(UIx.Item(audio ? "Set as default audio transition" : "Set as default video transition",
                         () => { if (audio) W.DefaultAudioTransition = arg; else W.DefaultVideoTransition = arg; Build(); }));
                     row.ContextMenu = menu;

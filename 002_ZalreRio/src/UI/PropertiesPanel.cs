@@ -109,7 +109,7 @@ public sealed class PropertiesPanel : DockPanel
         // ---- Video transform (a title or graphic is laid out on the frame too) ----
         if (c.IsVisual && c.Kind != ClipKind.Adjustment) BuildTransform(c, m);
         // ---- Crop (frame sources) ----
-        if (c.Kind is ClipKind.MediaRef or ClipKind.Image or ClipKind.Title) BuildCrop();
+        if (c.Kind is ClipKind.Video or ClipKind.Image or ClipKind.Title) BuildCrop();
         // ---- Motion blur ----
         if (c.IsVisual && c.Kind != ClipKind.Adjustment) BuildMotionBlur(c, m);
         // ---- Title (rebuilds the picture in place) ----
@@ -153,11 +153,11 @@ public sealed class PropertiesPanel : DockPanel
         double natW = seq.Width, natH = seq.Height;
         // The default anchor is the centre of the source's own size, not the frame's. A 4000×3000
         // image defaults to 2000, 1500. A title is measured by rendering it at scale 1.
-        if (m != null && m.Width > 0 && (c.Kind is ClipKind.MediaRef or ClipKind.Image)) { natW = m.Width; natH = m.Height; }
+        if (m != null && m.Width > 0 && (c.Kind is ClipKind.Video or ClipKind.Image)) { natW = m.Width; natH = m.Height; }
         else if (c.Kind == ClipKind.Title && c.Title is TitleStyle t) { var (_, tw, th) = ZalreRio.Render.TitleRenderer.Render(t, 1); natW = tw; natH = th; }
 
         // Fill / Fit above the first row, packed narrow where AE keeps them.
-        if (c.Kind is ClipKind.MediaRef or ClipKind.Image)
+        if (c.Kind is ClipKind.Video or ClipKind.Image)
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 8) };
             row.Children.Add(IconText("fullscreen", "Fill", "Scale up to fill the frame (crops edges)", () => W.FitClip(fill: true)));
@@ -218,7 +218,7 @@ public sealed class PropertiesPanel : DockPanel
             // The value is rounded to whole percent. During a drag the change is only shown live.
             // Outside a drag, such as keyboard steps or a click on the track, each change goes
             // through W.Do as its own named step.
-            if (C is Clip x) { x.MotionBlurAmount = Math.Round(e.NewValue); if (dragging) W.PropLive(); else W.Do("Motion Blur Amount", () => true); }
+            if (C is Clip x) { if (dragging) { x.MotionBlurAmount = Math.Round(e.NewValue); W.PropLive(); } else W.Do("Motion Blur Amount", () => { x.MotionBlurAmount = Math.Round(e.NewValue); return true; }); }
         };
         // The session only closes if this slider opened it.
         slider.PreviewMouseLeftButtonUp += (_, _) => { if (dragging) { dragging = false; W.EndPropEdit("Motion Blur Amount"); } };
@@ -229,7 +229,7 @@ public sealed class PropertiesPanel : DockPanel
         quals.Margin = new Thickness(0);
         sub.Children.Add(Row("Quality", quals));
         // Optical flow: synthesize in-between frames so ordinary 30/60fps sources blur too.
-        if (c.Kind == ClipKind.MediaRef)
+        if (c.Kind == ClipKind.Video)
         {
             var flow = new CheckBox { Content = "Optical flow for normal-fps footage", IsChecked = c.OpticalFlow, Foreground = UIx.R<Brush>("Text2"), Margin = new Thickness(LabelW, 4, 0, 4), ToolTip = "Synthesizes in-between frames so ordinary 30/60 fps footage gets real blur. Slower: shown when paused and in export." };
             flow.Click += (_, _) => BlurEdit("Optical Flow", x => x.OpticalFlow = flow.IsChecked == true);
