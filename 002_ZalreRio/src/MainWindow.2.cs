@@ -45,13 +45,14 @@ public partial class MainWindow
             {
                 if (!SkyDialog.Confirm(this, "Delete sequence?", $"Delete “{s.Name}”? You can undo this.",
                         "Delete", "Cancel")) return;
+                bool active = P.ActiveSequenceId == s.Id;
                 Do("Delete Sequence", () =>
                 {
                     P.Sequences.RemoveAll(x => x.Id == s.Id);
                     if (P.ActiveSequenceId == s.Id) P.ActiveSequenceId = P.Sequences[0].Id;
                     return true;
                 });
-                _project.Refresh();
+                if (active) AfterSequenceSwitch(); else _project.Refresh();
             }, icon: "trash"));
         return menu;
     }

@@ -91,8 +91,9 @@ public partial class MainWindow : Window, UI.ITimelineHost
         {
             _progMon.SetPlaying(p);
             // When playback stops, the sequence playhead takes the engine's frame so editing
-            // resumes where playback halted, and shuttle speed resets to 0.
-            if (!p)
+            // resumes where playback halted, and shuttle speed resets to 0. A stop queued by a
+            // speed change finds the engine playing again and leaves both alone.
+            if (!p && !_prog.Playing)
             {
                 Seq.Playhead = _prog.Frame;
                 _shuttle = 0;
@@ -198,6 +199,7 @@ public partial class MainWindow : Window, UI.ITimelineHost
             line("saved; PASS");
         }
         catch (Exception e) { line("FAIL " + e); }
+        Directory.CreateDirectory(App.LogDir);
         File.WriteAllLines(Path.Combine(App.LogDir, "selftest.txt"), log);
         // Clearing the dirty flag lets Close proceed with no unsaved-changes prompt.
         _dirty = false;

@@ -141,7 +141,7 @@ public partial class MainWindow
 			m.Items.Add(fx);
 		}
 		if (c.Effects.Count > 0 || c.In != null || c.Out != null)
-			m.Items.Add(UIx.Item("Remove Effects && Transitions", () => Do("Remove Effects", () =>
+			m.Items.Add(UIx.Item("Remove Effects & Transitions", () => Do("Remove Effects", () =>
 			{
 				// Effect keyframes are stored under keys prefixed "fx." and are dropped with the
 				// effects. ToList lets keys be removed while iterating.

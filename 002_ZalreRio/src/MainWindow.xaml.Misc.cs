@@ -37,7 +37,7 @@ public partial class MainWindow
         left.Children.Add(new TextBlock { Text = "ZalreRio", Style = UIx.R<Style>("H1"), Margin = new Thickness(0, 18, 0, 6) });
         left.Children.Add(new TextBlock { Text = "Cut, color, title and export — 4K and 8K, GPU encoded.", Foreground = UIx.R<Brush>("Text2"), FontSize = 14, TextWrapping = TextWrapping.Wrap });
         left.Children.Add(new Border { Height = 24 });
-        left.Children.Add(Big("New Project", "new", true, () => { NewProject(); HideHome(); }));
+        left.Children.Add(Big("New Project", "new", true, NewProjectCommand));
         left.Children.Add(Big("Open Project…", "folder", false, () => OpenDialog()));
         left.Children.Add(Big("Import Media…", "plus", false, () => { HideHome(); ImportDialog(); }));
         grid.Children.Add(left);
@@ -57,7 +57,7 @@ public partial class MainWindow
             row.Child = sp;
             row.MouseEnter += (_, _) => row.Background = UIx.R<Brush>("Bg2");
             row.MouseLeave += (_, _) => row.Background = Brushes.Transparent;
-            row.MouseLeftButtonUp += (_, _) => OpenProject(path, true);
+            row.MouseLeftButtonUp += (_, _) => OpenProject(path);
             right.Children.Add(row);
         }
         Grid.SetColumn(right, 1);
@@ -238,7 +238,7 @@ public partial class MainWindow
                 }) : Task.CompletedTask;
                 var strip = m.HasVideo ? Task.Run(async () => m.Rt.Strip = await Assets.MakeFilmstrip(m)) : Task.CompletedTask;
                 // An audio failure marks the item "Audio unreadable", but it still reaches Ready.
-                // This Status text is then overwritten with "" further down.
+                // This Status text is kept when the others are cleared further down.
                 try { await audio; }
                 catch (Exception ex) { App.Log(ex); m.Rt.Status = "Audio unreadable"; }
                 QueueMediaRefresh();
@@ -247,7 +247,7 @@ public partial class MainWindow
             }
             // This point is reached even when the thumbnail or filmstrip failed, because those
             // exceptions are logged and swallowed above.
-            m.Rt.Status = "";
+            if (m.Rt.Status != "Audio unreadable") m.Rt.Status = "";
             m.Rt.Ready = true;
         }
         catch (Exception ex) { App.Log(ex); m.Rt.Status = "Couldn't read: " + ex.Message; }
