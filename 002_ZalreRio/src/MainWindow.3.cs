@@ -314,7 +314,7 @@ public partial class MainWindow : Window, UI.ITimelineHost
         // The resolution submenu is rebuilt each time View opens; the Source check ignores events
         // bubbled from its own children.
         view.SubmenuOpened += (_, e) => { if (e.Source == view) { res.Items.Clear(); foreach (MenuItem m in ResolutionMenu().Items.OfType<MenuItem>().ToList()) { ((ContextMenu)m.Parent)?.Items.Remove(m); res.Items.Add(m); } } };
-        view.Items.Add(Item("Safe Margins", () => { _progMon.View.SafeMargins = !_progMon.View.SafeMargins; _progMon.View.InvalidateVisual(); }, null, "safe"));
+        view.Items.Add(Item("Safe Margins", () => _progMon.Preview.ShowSafeMargins = !_progMon.Preview.ShowSafeMargins, null, "safe"));
         view.Items.Add(Item("Loop Playback", () => _prog.LoopPlayback = !_prog.LoopPlayback, null, "loop"));
         view.Items.Add(Item("Maximize Program Monitor", ToggleMaximizeMonitor, "`", "fullscreen"));
         view.Items.Add(new Separator());
