@@ -240,7 +240,7 @@ public partial class MainWindow : Window, UI.ITimelineHost
         edit.SubmenuOpened += (_, e) =>
         {
             if (e.Source != edit) return;
-            foreach (var mi in edit.Items.OfType<MenuItem>()) mi.IsEnabled = mi.Header as string switch { "Paste" or "Paste Insert" => _clipboard.Count > 0, "Cut" or "Copy" or "Clear" => Selection.Count > 0, _ => true };
+            foreach (var mi in edit.Items.OfType<MenuItem>()) mi.IsEnabled = (mi.Header as string) switch { "Paste" or "Paste Insert" => _clipboard.Count > 0, "Cut" or "Copy" or "Clear" => Selection.Count > 0, _ => true };
             // These headers are found by position, so Undo and Redo must stay the first two items
             // of Edit.
             if (edit.Items[0] is MenuItem u) u.Header = _hist.UndoName == null ? "Undo" : "Undo " + _hist.UndoName;
