@@ -2,7 +2,7 @@ namespace ZalreRio.Render;
 
 /// <summary>
 /// What the compositor needs from the UI layer: already-decoded visual frames for each active clip.
-/// BGRA premultiplied, row-major, <paramref name="w"/> x <paramref name="h"/>. Return <c>null</c> for a slot
+/// BGRA straight alpha, row-major, <paramref name="w"/> x <paramref name="h"/>. Return <c>null</c> for a slot
 /// nothing is ready for (the compositor reuses the last good frame for that slot). Audio is handled separately
 /// by <see cref="AudioMixer"/>.
 /// </summary>

@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 
 namespace ZalreRio.Render;
-// 픽셀 버퍼 기본 프리미티브. 버퍼는 uint(BGRA32, Pbgra32) 1차원, 행 우선.
+// 픽셀 버퍼 기본 프리미티브. 버퍼는 uint(BGRA32, 스트레이트 알파) 1차원, 행 우선.
 public static class Pixels
 {
 // 0:Normal 1:Multiply 2:Screen 3:Overlay 4:Add 5:Lighten 6:Darken 7:Difference
