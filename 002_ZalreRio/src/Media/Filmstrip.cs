@@ -16,13 +16,13 @@ public sealed class Filmstrip
     public IReadOnlyList<Frame> Frames { get; }
     public int Width { get; }
     public int Height { get; }
-    // Frozen bitmaps are built on first use, one per sample.
-    private readonly ImageSource?[] _bitmaps;
+    // Frozen bitmaps are built on first use, one per sample; the array too, so making a strip
+    // loads no WPF type.
+    private ImageSource?[]? _bitmaps;
 
     public Filmstrip(IReadOnlyList<Frame> frames, int w, int h)
     {
         Frames = frames; Width = w; Height = h;
-        _bitmaps = new ImageSource?[frames.Count];
     }
 
     /// <summary>
@@ -41,6 +41,7 @@ public sealed class Filmstrip
     {
         if (Frames.Count == 0) return null;
         int i = Nearest(sourceSeconds);
+        _bitmaps ??= new ImageSource?[Frames.Count];
         return _bitmaps[i] ??= Assets.ToBitmap(Frames[i].Px, Width, Height);
     }
 
