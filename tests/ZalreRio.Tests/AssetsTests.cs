@@ -3,40 +3,10 @@ using ZalreRio.Media;
 
 namespace ZalreRio.Tests;
 
-/// <summary>A temp folder of media made with FFmpeg's lavfi sources; it and any conformed audio are removed afterwards.</summary>
-public sealed class TestMedia : IDisposable
+public class AssetsTests
 {
-    public readonly string Dir = Directory.CreateTempSubdirectory("zr").FullName;
-    readonly List<string> _conformed = [];
-
-    public async Task<string> Make(string name, params string[] lavfi)
-    {
-        var path = Path.Combine(Dir, name);
-        await FF.Run(FF.Ffmpeg, ["-hide_banner", "-loglevel", "error", "-y", "-f", "lavfi", "-i", .. lavfi, path]);
-        return path;
-    }
-
-    public async Task<string> Conform(MediaItem m)
-    {
-        var path = await Assets.ConformAudio(m);
-        _conformed.Add(path);
-        return path;
-    }
-
-    public void Dispose()
-    {
-        foreach (var f in _conformed) File.Delete(f);
-        Directory.Delete(Dir, true);
-    }
-}
-
-public sealed class AssetsTests : IDisposable
-{
-    readonly TestMedia _media = new();
-    public void Dispose() => _media.Dispose();
-
     /// <summary>Two seconds at 25 fps: red, then blue from 1 s.</summary>
-    async Task<MediaItem> RedThenBlue() => await Probe.Analyze(await _media.Make("v.mkv",
+    static Task<MediaItem> RedThenBlue() => Probe.Analyze(TestMedia.Make("redblue.mkv", "-f", "lavfi", "-i",
         "color=c=red:s=160x90:r=25:d=2,drawbox=c=blue:t=fill:enable='gte(t,1)'", "-c:v", "ffv1"));
 
     static (int r, int g, int b, int a) Rgba(uint p) => ((int)(p >> 16) & 255, (int)(p >> 8) & 255, (int)p & 255, (int)(p >> 24));
@@ -80,11 +50,11 @@ public sealed class AssetsTests : IDisposable
     [Fact]
     public async Task LoadImageKeepsStraightAlphaAndFailsOnOtherFiles()
     {
-        var png = await _media.Make("a.png", "color=c=red@0.5:s=32x16,format=rgba", "-frames:v", "1");
+        var png = TestMedia.Make("halfred.png", "-f", "lavfi", "-i", "color=c=red@0.5:s=32x16,format=rgba", "-frames:v", "1");
         var (px, w, h) = await Assets.LoadImage(png);
         Assert.Equal((32, 16), (w, h));
         Assert.Equal(0x7FFF0000u, px[0]);
-        var text = Path.Combine(_media.Dir, "b.png");
+        var text = Path.Combine(TestMedia.Dir, "text.png");
         File.WriteAllText(text, "not an image");
         await Assert.ThrowsAnyAsync<Exception>(() => Assets.LoadImage(text));
     }

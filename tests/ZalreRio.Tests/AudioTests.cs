@@ -6,14 +6,22 @@ namespace ZalreRio.Tests;
 
 public sealed class AudioTests : IDisposable
 {
-    readonly TestMedia _media = new();
-    public void Dispose() => _media.Dispose();
+    readonly List<string> _conformed = [];
+    public void Dispose() { foreach (var f in _conformed) File.Delete(f); }
+
+    /// <summary>Conforms like import does; the cache file is removed after the test.</summary>
+    async Task<string> Conform(MediaItem m)
+    {
+        var path = await Assets.ConformAudio(m);
+        _conformed.Add(path);
+        return path;
+    }
 
     /// <summary>A conformed two-second ramp, 0.5·t on both channels, so a sample's value tells its source time.</summary>
     async Task<MediaItem> Ramp()
     {
-        var m = await Probe.Analyze(await _media.Make("ramp.wav", "aevalsrc=0.5*t:c=stereo:s=48000:d=2", "-c:a", "pcm_f32le"));
-        m.Rt.ConformPath = await _media.Conform(m);
+        var m = await Probe.Analyze(TestMedia.Make("ramp.wav", "-f", "lavfi", "-i", "aevalsrc=0.5*t:c=stereo:s=48000:d=2", "-c:a", "pcm_f32le"));
+        m.Rt.ConformPath = await Conform(m);
         return m;
     }
 
@@ -65,7 +73,7 @@ public sealed class AudioTests : IDisposable
     }
 
     /// <summary>A 1 kHz tone at 0.5 for one second, then a second of silence, conformed.</summary>
-    async Task<string> ToneThenSilence() => await _media.Conform(await Probe.Analyze(await _media.Make("tone.wav",
+    async Task<string> ToneThenSilence() => await Conform(await Probe.Analyze(TestMedia.Make("tone-silence.wav", "-f", "lavfi", "-i",
         "aevalsrc='if(lt(t,1),0.5*sin(2*PI*1000*t),0)':c=stereo:s=48000:d=2", "-c:a", "pcm_f32le")));
 
     [Fact]
