@@ -124,7 +124,7 @@ static int BlendCh(int mode, int b, int s) => mode switch
 };
 
 
-    // 양선형 보간. 저장값은 premultiplied이므로 채널을 따로 보간하면 된다.
+    // 양선형 보간. 저장값은 straight alpha이며 채널을 따로 보간한다.
     // 가중치는 합이 256인 정수로 만들어 정수 연산으로 섞는다.
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     static uint Sample(uint[] src, int w, int h, double x, double y)
