@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 
 namespace ZalreRio.Render;
-// 픽셀 버퍼 기본 프리미티브. 버퍼는 uint(BGRA32, Pbgra32) 1차원, 행 우선.
+// 픽셀 버퍼 기본 프리미티브. 버퍼는 uint(BGRA32, 스트레이트 알파) 1차원, 행 우선.
 public static class Pixels
 {
 // 0:Normal 1:Multiply 2:Screen 3:Overlay 4:Add 5:Lighten 6:Darken 7:Difference
@@ -124,7 +124,7 @@ static int BlendCh(int mode, int b, int s) => mode switch
 };
 
 
-    // 양선형 보간. 저장값은 premultiplied이므로 채널을 따로 보간하면 된다.
+    // 양선형 보간. 저장값은 straight alpha이며 채널을 따로 보간한다.
     // 가중치는 합이 256인 정수로 만들어 정수 연산으로 섞는다.
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     static uint Sample(uint[] src, int w, int h, double x, double y)
