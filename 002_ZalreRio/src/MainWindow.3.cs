@@ -314,7 +314,7 @@ public partial class MainWindow : Window, UI.ITimelineHost
         // The resolution submenu is rebuilt each time View opens; the Source check ignores events
         // bubbled from its own children.
         view.SubmenuOpened += (_, e) => { if (e.Source == view) BuildResMenu(); };
-        view.Items.Add(Item("Safe Margins", () => _progMon.Preview.ShowSafeMargins = !_progMon.Preview.ShowSafeMargins, null, "safe"));
+        view.Items.Add(Item("Safe Margins", () => _progMon.View.SafeMargins = !_progMon.View.SafeMargins, null, "safe"));
         view.Items.Add(Item("Loop Playback", () => _prog.Loop = !_prog.Loop, null, "loop"));
         view.Items.Add(Item("Maximize Program Monitor", ToggleMaximizeMonitor, "`", "fullscreen"));
         view.Items.Add(new Separator());
@@ -336,7 +336,7 @@ public partial class MainWindow : Window, UI.ITimelineHost
         MenuItem TopMenu(string text)
         {
             var top = new MenuItem { Header = text };
-            menuDrop.Children.Add(top);
+            MainMenu.Items.Add(top);
             return top;
         }
     }
