@@ -33,7 +33,7 @@ public sealed class ProjectPanel : DockPanel
         DockPanel.SetDock(head, Dock.Top);
         Children.Add(head);
 
-        _list = new ListBox { Style = UIx.R<Style>("CleanList"), SelectionMode = SelectionMode.Extended, Padding = new Thickness(6, 0, 6, 6), AllowDrop = false };
+        _list = new ListBox { Style = UIx.R<Style>("CleanList"), SelectionMode = SelectionMode.Extended, Padding = new Thickness(6, 0, 6, 6) };
         Children.Add(_list);
         _list.MouseDoubleClick += (_, e) =>
         {
