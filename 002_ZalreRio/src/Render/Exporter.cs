@@ -184,7 +184,7 @@ public static class Exporter
 
     /// <summary>Frames are composed on a worker thread and written as raw yuv420p to the
     /// encoder over a named pipe; the mixed audio is muxed in.</summary>
-    public static async Task Run(Project p, Sequence s, ExportSettings e, IProgress<ExportProgress> progress, CancellationToken ct)
+    public static async Task Run(Project p, Sequence s, ExportSettings e, IProgress<ExportProgress>? progress = null, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(e.Path)) throw new InvalidOperationException("Choose where to save the export.");
         // A To value at or below From means the export runs through the end of the sequence.
@@ -262,7 +262,7 @@ public static class Exporter
     }
 
     private static async Task RenderVideo(Project p, Sequence s, ExportSettings e, long from, long to, string wav,
-        string output, string encoder, ExportProgress prog, IProgress<ExportProgress> progress, Stopwatch sw, CancellationToken ct)
+        string output, string encoder, ExportProgress prog, IProgress<ExportProgress>? progress, Stopwatch sw, CancellationToken ct)
     {
         // Clearing the low bit rounds odd sizes down, e.g. 1921x1081 becomes 1920x1080, because
         // yuv420p shares each chroma sample across a 2x2 block.
@@ -287,7 +287,7 @@ public static class Exporter
         args.AddRange(["-frames:v", (to - from).ToString(), "-shortest", output]);
         prog.Encoder = encoder;
         prog.Stage = "Rendering";
-        using var proc = FF.Start(FF.Ffmpeg, args, redirectStdout: false, redirectStderr: true);
+        using var proc = FF.Start(FF.Ffmpeg, args, stdout: false, stderr: true);
         var errTask = proc.StandardError.ReadToEndAsync();
         using var stop = ct.Register(() => FF.Kill(proc));
 
@@ -309,16 +309,18 @@ public static class Exporter
         var queue = new BlockingCollection<uint[]>(3);
         var pool = new ConcurrentBag<uint[]>();
         Exception? renderError = null;
+        // Cancelled when the encoder goes away, so the producer never blocks on a full queue nobody drains.
+        using var stopRender = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var producer = Task.Run(() =>
         {
             try
             {
                 for (long f = from; f < to; f++)
                 {
-                    ct.ThrowIfCancellationRequested();
+                    stopRender.Token.ThrowIfCancellationRequested();
                     if (!pool.TryTake(out var bgra)) bgra = new uint[W * H];
                     comp.Compose(p, s, f, W, H, bgra, source);
-                    queue.Add(bgra, ct);
+                    queue.Add(bgra, stopRender.Token);
                     // Trimming every 120 frames keeps the decoder caches from growing over a long
                     // timeline.
                     if ((f - from) % 120 == 0) source.Trim();   // bound the decode caches during long exports
@@ -357,7 +359,7 @@ public static class Exporter
             stream.WaitForPipeDrain();
             stream.Dispose();
         }
-        catch (IOException) { }
+        catch (IOException) { stopRender.Cancel(); }
         // The producer has to finish before renderError is read, and CompleteAdding in its finally
         // always ends the consumer loop.
         await producer;

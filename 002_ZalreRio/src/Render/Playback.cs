@@ -42,7 +42,7 @@ internal sealed class ScrubSource : IFrameSource
         return $"{m.Id}|{Math.Round(t * m.Rate.Fps)}|{w}x{h}|{b?.Key}|{(b != null ? c.Speed.ToString("R") : "")}";
     }
 
-    private BlurSpec? Blur(Clip c, MediaItem m) => BlurSpec.For(c, m, Rate, flow: true);
+    private BlurSpec? Blur(Clip c, MediaItem m) => BlurSpec.For(c, m, Rate, allowFlow: true);
     private double SrcTime(Clip c, MediaItem m, long frame)
         => Math.Clamp(c.SourceTimeAt(frame, Rate, m.Duration), 0, Math.Max(0, m.Duration - 0.001));
 
@@ -509,7 +509,9 @@ public sealed class PlaybackEngine : IDisposable
                         {
                             // Wait for the in-flight decode before touching the shared scrub cache — Fetch reads and
                             // writes that cache from its own thread. If it finished for an older position, show it.
-                            if (_fetch.Wait(250) && _inflight != req)
+                            // A fetch that failed is observed and dropped; waiting on it again would rethrow forever.
+                            if (_fetch.IsFaulted) _ = _fetch.Exception;
+                            else if (_fetch.Wait(250) && _inflight != req)
                             { _comp.Compose(p, s, _inflight, w, h, canvas, _scrub); Publish(canvas, w, h, _inflight); }
                             _inflight = -1;
                         }
@@ -578,7 +580,7 @@ public sealed class PlaybackEngine : IDisposable
             if (tr.Hidden) continue;
             foreach (var c in tr.Clips)
             {
-                if (c.Kind != ClipKind.Media || !c.Enabled) continue;
+                if (c.Kind != ClipKind.Video || !c.Enabled) continue;
                 // Walk back to the cut that starts this front (transition overlap still counts).
                 long cutStart = c.Start - (c.In?.Frames ?? 0);
                 var prev = tr.Clips.FirstOrDefault(x => x.End == c.Start && x.Out != null);
@@ -617,9 +619,11 @@ public sealed class PlaybackEngine : IDisposable
         // untouched.
         var scrub = new ScrubSource { Rate = s.Rate };
         var need = new CollectSource();
-        _comp.Compose(p, s, frame, w, h, canvas, need);
+        // Its own compositor too: the render thread's pools its buffers and may be mid-frame.
+        var comp = new Compositor();
+        comp.Compose(p, s, frame, w, h, canvas, need);
         scrub.Fetch(need.Needed);
-        _comp.Compose(p, s, frame, w, h, canvas, scrub);
+        comp.Compose(p, s, frame, w, h, canvas, scrub);
         return canvas;
     }
 
