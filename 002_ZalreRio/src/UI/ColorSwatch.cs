@@ -41,9 +41,11 @@ public sealed class ColorSwatch : FrameworkElement
         dc.DrawRoundedRectangle(new SolidColorBrush(ToColor(_hex)), new Pen(UIx.R<Brush>("Line2") ?? Brushes.Gray, 1), r, 4, 4);
     }
 
-    // Handled so a row that holds the swatch does not act on the same click.
-    protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e) { base.OnMouseLeftButtonDown(e); e.Handled = true; }
-    protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e) { base.OnMouseLeftButtonUp(e); e.Handled = true; Open(); }
+    // Handled so a row that holds the swatch does not act on the same click. Only a press seen here
+    // opens: the press that closes the open popup goes to the popup, so its release must not reopen it.
+    bool _pressed;
+    protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e) { base.OnMouseLeftButtonDown(e); e.Handled = true; _pressed = true; }
+    protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e) { base.OnMouseLeftButtonUp(e); e.Handled = true; if (_pressed) Open(); _pressed = false; }
 
     void Open()
     {
