@@ -342,7 +342,7 @@ namespace ZalreRio.UI
                 // Progress reports with a zero total show 0 instead of dividing by zero.
                 double f = pr.Total > 0 ? pr.Done / (double)pr.Total : 0;
                 _bar.Value = f;
-                _stage.Text = pr.Done > 0 && pr.Stage.StartsWith("Encoding") ? $"Rendering  {f:P0}" : pr.Stage;
+                _stage.Text = pr.Done > 0 && pr.Stage.StartsWith("Rendering") ? $"Rendering  {f:P0}" : pr.Stage;
                 _stats.Text = $"{pr.Done} / {pr.Total} frames   ·   {pr.Fps:0.0} fps   ·   elapsed {pr.Elapsed:mm\\:ss}   ·   remaining {pr.Remaining:mm\\:ss}   ·   {pr.Encoder}";
                 var buf = pr.Preview;
                 // The preview buffer must hold at least one element per pixel before it is
