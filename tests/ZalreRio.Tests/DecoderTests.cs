@@ -36,7 +36,8 @@ public class DecoderTests
         var (m, c) = await Moving();
         using var set = new DecoderSet { Rate = Rate, Timeout = 10000 };
         LiveDecoder? first = null;
-        for (long f = 10; f < 16; f++)
+        // From frame 2: frames 2-3 lie before the source's start (as in a transition's lead-in) and hold its first.
+        for (long f = 2; f < 16; f++)
         {
             Assert.Equal(await Grab(c, m, f, 96, 54), set.Video(c, m, f, 96, 54));
             first ??= set.Find(c, m, 96, 54);

@@ -82,8 +82,11 @@ public sealed class DecoderSet : IFrameSource, IDisposable
     /// filters are those of <see cref="Assets.GrabFrame"/>, so a streamed frame is the frame a grab gives.</summary>
     private LiveDecoder Start(Clip c, MediaItem m, long seqFrame, int w, int h, BlurSpec? blur)
     {
-        double t = SrcTime(c, m, seqFrame), seek = t;
-        string fps = "fps=" + Rate.FfRate, filter;
+        // Frames before the source's start (a transition's lead-in) hold the first frame the stream gives; it
+        // starts at the first of them that reaches the source, so the frames after keep their times.
+        long hold = (long)Math.Ceiling(Math.Max(0, -c.SourceTimeAt(seqFrame, Rate, m.Duration) / c.Speed * Rate.Fps) - 1e-6);
+        double t = SrcTime(c, m, seqFrame + hold), seek = t;
+        string fps = "fps=" + Rate.FfRate + (hold > 0 ? $",tpad=start={hold}:start_mode=clone" : ""), filter;
         if (blur != null)
         {
             seek = Math.Max(0, t - blur.Lead * c.Speed);
