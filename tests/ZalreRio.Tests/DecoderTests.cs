@@ -84,6 +84,7 @@ public class DecoderTests
         Assert.NotNull(set.Find(c, m, 64, 36));
         WaitFor(() => Running(m.Path) == 1);
         set.Dispose();
+        set.Ensure(c, m, 10, 96, 54);   // a composite still running after Dispose starts nothing that stays
         WaitFor(() => Running(m.Path) == 0);
     }
 

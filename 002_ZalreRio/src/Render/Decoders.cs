@@ -39,6 +39,7 @@ public sealed class DecoderSet : IFrameSource, IDisposable
     private const int MaxLive = 32;
     private readonly Dictionary<string, LiveDecoder> _live = new();
     private long _tick;
+    private bool _disposed;
 
     private string Key(Clip c, MediaItem m, BlurSpec? b, int w, int h)
         => $"{c.Id}|{m.Id}|{m.Path}|{c.SourceIn:R}|{c.Start}|{c.Speed:R}|{c.Reverse}|{b?.Key}|{w}x{h}|{Rate.FfRate}";
@@ -101,7 +102,8 @@ public sealed class DecoderSet : IFrameSource, IDisposable
             if (_live.Remove(key, out var old)) ended.Add(old);
             d.LastUse = ++_tick;
             _live[key] = d;
-            while (_live.Count > MaxLive) ended.Add(TakeOldest());
+            // After Dispose (a frame still being composed on another thread) nothing is left running.
+            while (_live.Count > (_disposed ? 0 : MaxLive)) ended.Add(TakeOldest());
         }
         foreach (var e in ended) e.Dispose();
         return d;
@@ -125,7 +127,7 @@ public sealed class DecoderSet : IFrameSource, IDisposable
     public void Dispose()
     {
         List<LiveDecoder> all;
-        lock (_live) { all = _live.Values.ToList(); _live.Clear(); }
+        lock (_live) { _disposed = true; all = _live.Values.ToList(); _live.Clear(); }
         foreach (var d in all) d.Dispose();
     }
 }
