@@ -67,9 +67,12 @@ namespace SkySetup
         {
             string exe = Path.Combine(o.Dir, "ZalreRio.exe");
             // Uninstall removes the whole folder, so only a new or empty folder or an earlier
-            // install is taken.
-            if (Directory.Exists(o.Dir) && Directory.GetFileSystemEntries(o.Dir).Length > 0 && !File.Exists(exe))
+            // install is taken, or one an install that failed began (its uninstaller goes in first).
+            if (Directory.Exists(o.Dir) && Directory.GetFileSystemEntries(o.Dir).Length > 0 && !File.Exists(exe)
+                && !Directory.Exists(Path.Combine(o.Dir, UninstallDir)))
                 throw new InvalidOperationException("The folder " + o.Dir + " holds other files. Choose an empty or new folder for ZalreRio.");
+            report(0, "Adding the uninstaller…");
+            string uninstaller = CopySetup(Path.Combine(o.Dir, UninstallDir));
             report(0, "Unpacking files…");
             using (var s = typeof(Installer).Assembly.GetManifestResourceStream("payload.zip"))
             {
@@ -92,8 +95,6 @@ namespace SkySetup
             }
             if (!File.Exists(exe)) throw new InvalidOperationException("payload.zip has no ZalreRio.exe at its root.");
 
-            report(0.88, "Adding the uninstaller…");
-            string uninstaller = CopySetup(Path.Combine(o.Dir, UninstallDir));
             using (var k = Registry.CurrentUser.CreateSubKey(UninstallKey))
             {
                 k.SetValue("DisplayName", "ZalreRio");
