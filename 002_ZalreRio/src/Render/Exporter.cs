@@ -236,8 +236,9 @@ public static class Exporter
             {
                 // A GPU encoder that fails with an IOException gets one retry on the software
                 // encoder, and only when the user did not cancel. The half-written partial file is
-                // deleted so the retry starts fresh.
-                try { await RenderVideo(p, s, e, from, to, wav, partial, encoder, prog, progress, sw, ct); break; }
+                // deleted so the retry starts fresh. RenderVideo blocks while it feeds the encoder, so it runs
+                // off the caller's (UI) thread, which keeps showing progress and can cancel.
+                try { await Task.Run(() => RenderVideo(p, s, e, from, to, wav, partial, encoder, prog, progress, sw, ct)); break; }
                 catch (IOException) when (attempt == 0 && !encoder.StartsWith("lib") && encoder != "prores_ks" && !ct.IsCancellationRequested)
                 {
                     encoder = e.Format is "HEVC" or "AV1" ? "libx265" : "libx264";       // GPU died mid-export
