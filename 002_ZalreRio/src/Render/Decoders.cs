@@ -39,6 +39,7 @@ public sealed class DecoderSet : IFrameSource, IDisposable
     private const int MaxLive = 32;
     private readonly Dictionary<string, LiveDecoder> _live = new();
     private long _tick;
+    private bool _disposed;
 
     private string Key(Clip c, MediaItem m, BlurSpec? b, int w, int h)
         => $"{c.Id}|{m.Id}|{m.Path}|{c.SourceIn:R}|{c.Start}|{c.Speed:R}|{c.Reverse}|{b?.Key}|{w}x{h}|{Rate.FfRate}";
@@ -82,8 +83,11 @@ public sealed class DecoderSet : IFrameSource, IDisposable
     /// filters are those of <see cref="Assets.GrabFrame"/>, so a streamed frame is the frame a grab gives.</summary>
     private LiveDecoder Start(Clip c, MediaItem m, long seqFrame, int w, int h, BlurSpec? blur)
     {
-        double t = SrcTime(c, m, seqFrame), seek = t;
-        string fps = "fps=" + Rate.FfRate, filter;
+        // Frames before the source's start (a transition's lead-in) hold the first frame the stream gives; it
+        // starts at the first of them that reaches the source, so the frames after keep their times.
+        long hold = (long)Math.Ceiling(Math.Max(0, -c.SourceTimeAt(seqFrame, Rate, m.Duration) / c.Speed * Rate.Fps) - 1e-6);
+        double t = SrcTime(c, m, seqFrame + hold), seek = t;
+        string fps = "fps=" + Rate.FfRate + (hold > 0 ? $",tpad=start={hold}:start_mode=clone" : ""), filter;
         if (blur != null)
         {
             seek = Math.Max(0, t - blur.Lead * c.Speed);
@@ -98,7 +102,8 @@ public sealed class DecoderSet : IFrameSource, IDisposable
             if (_live.Remove(key, out var old)) ended.Add(old);
             d.LastUse = ++_tick;
             _live[key] = d;
-            while (_live.Count > MaxLive) ended.Add(TakeOldest());
+            // After Dispose (a frame still being composed on another thread) nothing is left running.
+            while (_live.Count > (_disposed ? 0 : MaxLive)) ended.Add(TakeOldest());
         }
         foreach (var e in ended) e.Dispose();
         return d;
@@ -122,7 +127,7 @@ public sealed class DecoderSet : IFrameSource, IDisposable
     public void Dispose()
     {
         List<LiveDecoder> all;
-        lock (_live) { all = _live.Values.ToList(); _live.Clear(); }
+        lock (_live) { _disposed = true; all = _live.Values.ToList(); _live.Clear(); }
         foreach (var d in all) d.Dispose();
     }
 }
