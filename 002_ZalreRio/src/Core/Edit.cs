@@ -25,7 +25,17 @@ public static class Edit
         copy.Id = NewId();
         foreach (var e in copy.Effects)
             e.Id = Guid.NewGuid().ToString("N")[..8];
+        // Effect keyframe tracks ("fx.<id>.<key>") follow their effect to its new id.
+        copy.Keys = copy.Keys.ToDictionary(kv => KeyIn(c, copy, kv.Key), kv => kv.Value);
         return copy;
+    }
+
+    /// <summary>The name in <paramref name="copy"/> (a Clone of <paramref name="src"/>) of the keyframe track
+    /// <paramref name="name"/> of src: "fx.&lt;id&gt;.&lt;key&gt;" takes the copied effect's id, others stay.</summary>
+    static string KeyIn(Clip src, Clip copy, string name)
+    {
+        int i = src.Effects.FindIndex(e => name.StartsWith("fx." + e.Id + "."));
+        return i < 0 ? name : "fx." + copy.Effects[i].Id + name[(3 + src.Effects[i].Id.Length)..];
     }
 
     /// <summary>Longest length a source clip can grow to.</summary>
@@ -80,14 +90,14 @@ public static class Edit
         {
             // Right-half keys are rebased to its own start. Example: leftLen 50 moves a key at 60
             // to 10.
-            right.Keys[name] = keys.Where(k => k.Frame >= leftLen)
+            var rk = right.Keys[KeyIn(c, right, name)] = keys.Where(k => k.Frame >= leftLen)
                 .Select(k => new Keyframe { Frame = k.Frame - leftLen, Value = k.Value, Ease = k.Ease })
                 .ToList();
             // The edge value is sampled before c.Keys[name] is replaced, so it still reflects the
             // uncut animation.
             double edge = c.Value(name, leftLen, 0);
-            if (right.Keys[name].Count == 0 || right.Keys[name][0].Frame > 0)
-                right.Keys[name].Insert(0, new Keyframe { Frame = 0, Value = edge });
+            if (rk.Count == 0 || rk[0].Frame > 0)
+                rk.Insert(0, new Keyframe { Frame = 0, Value = edge });
             var keep = keys.Where(k => k.Frame <= leftLen).ToList();
             // A key already exactly at the cut is kept rather than duplicated.
             if (keep.Count == 0 || keep[^1].Frame < leftLen)
@@ -404,8 +414,10 @@ public static class Edit
         double nf = Math.Clamp(c.SourceIn + rate.FrameToSeconds(deltaFrames) * c.Speed,
             0, Math.Max(0, m.Duration - span));
         if (Math.Abs(nf - c.SourceIn) < 1e-9) return false;
+        // Each partner moves by the same source time, so partners that start at another source time stay in sync.
+        double d = nf - c.SourceIn;
         foreach (var g in s.Linked(c).ToList())
-            if (g.HasSource) g.SourceIn = nf;
+            if (g.HasSource) g.SourceIn = Math.Max(0, g.SourceIn + d);
         return true;
     }
 
@@ -417,12 +429,12 @@ public static class Edit
     {
         var t = s.TrackOf(c);
         var rate = s.Rate;
-        // Neighbours count only when exactly adjacent; without a left neighbour, the clip can
-        // slide back only to frame 0.
+        // Neighbours count only when exactly adjacent; without one, the clip can slide only
+        // across the gap on that side (back to frame 0 when nothing is before it).
         var prev = t.Clips.FirstOrDefault(x => x.End == c.Start);
         var next = t.Clips.FirstOrDefault(x => x.Start == c.End);
-        long minD = prev != null ? 1 - prev.Length : -c.Start;
-        long maxD = next != null ? next.Length - 1 : long.MaxValue / 8;
+        long minD = prev != null ? 1 - prev.Length : t.Clips.Where(x => x.End <= c.Start).Select(x => x.End).DefaultIfEmpty(0).Max() - c.Start;
+        long maxD = next != null ? next.Length - 1 : t.Clips.Where(x => x.Start >= c.End).Select(x => x.Start - c.End).DefaultIfEmpty(long.MaxValue / 8).Min();
         if (prev != null && prev.HasSource) maxD = Math.Min(maxD, MaxLength(prev, p, rate) - prev.Length);
         if (next != null && next.HasSource && !next.Reverse)
             minD = Math.Max(minD, -(long)Math.Floor(next.SourceIn / next.Speed * rate.Fps + 1e-6));
