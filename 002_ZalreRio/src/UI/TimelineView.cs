@@ -902,7 +902,8 @@ public sealed class TimelineView : FrameworkElement
             var list = ids.Split('|').Select(Host!.Project.MediaById).Where(m => m != null).ToList();
             Host!.DropMedia(list!, targetTrack, frame, insert);
         }
-        else if (e.Data.GetData(DataFormats.FileDrop) is string[] files && targetTrack != null)
+        // Files dropped off the tracks are only imported to the bin.
+        else if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
             Host!.DropEffect("files", string.Join("|", files), null, targetTrack, frame);
         else if (e.Data.GetData(GeneratorFormat) is string gen && targetTrack != null)
             Host!.DropEffect(GeneratorFormat, gen, null, targetTrack, frame);
