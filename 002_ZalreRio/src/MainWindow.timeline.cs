@@ -388,6 +388,8 @@ public partial class MainWindow
             if (!_prog.Playing || Environment.TickCount64 % 6 == 0) { _fxControls.RefreshValues(); _props.RefreshValues(); }
             if (_prog.Playing) _progMon.View.InvalidateVisual();
         }
+        // Scrolling or zooming the timeline moves the playhead line as well.
+        if (_timeline.X(pf) is var phx && phx != _playheadX) { _playheadX = phx; _playheadLayer.InvalidateVisual(); }
 
         if (_srcMedia != null)
         {
