@@ -530,7 +530,10 @@ public sealed class TimelineView : FrameworkElement
         if (Host!.Snapping && Math.Abs(X(S!.Playhead) - x) < 8) fr = S.Playhead;
         return Math.Max(0, fr);
     }
-    IEnumerable<long> SnapPts(ICollection<Clip>? exclude) => Edit.SnapPoints(S!, exclude);
+    /// <summary>The sequence as a clip drag began: each live step replaces Host.Seq, so snapping measures
+    /// against this one instead of the drag's own previous step.</summary>
+    Sequence? _dragBase;
+    IEnumerable<long> SnapPts(ICollection<Clip>? exclude) => Edit.SnapPoints(_dragBase ?? S!, exclude);
     long SnapFrame(long f, ICollection<Clip>? exclude)
     {
         _snapLine = null; if (!Host!.Snapping) return f;
@@ -543,7 +546,7 @@ public sealed class TimelineView : FrameworkElement
     protected override void OnMouseDown(MouseButtonEventArgs e)
     {
         base.OnMouseDown(e); Focus(); if (S == null) return;
-        var p = e.GetPosition(this); _down = p;
+        var p = e.GetPosition(this); _down = p; _dragBase = null;
         _alt = (Keyboard.Modifiers & ModifierKeys.Alt) != 0; _ctrl = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
         bool shift = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
 
@@ -619,7 +622,7 @@ public sealed class TimelineView : FrameworkElement
                 else if (shift) SelectWithLinks(clip);
                 else if (!Host.Selection.Contains(clip.Id)) { Host.Selection.Clear(); SelectWithLinks(clip); }
                 Host.SelectionChanged();
-                _anchorId = clip.Id; _anchorStart = clip.Start; _anchorEnd = clip.End; _anchorKind = row.Track.Kind;
+                _anchorId = clip.Id; _anchorStart = clip.Start; _anchorEnd = clip.End; _anchorKind = row.Track.Kind; _dragBase = S;
                 // Index within the same-kind track list. Move uses it to compute how many tracks
                 // the drag crosses.
                 _anchorTrackIndex = (row.Track.Kind == TrackKind.Video ? S.VideoTracks : S.AudioTracks).ToList().IndexOf(row.Track);
@@ -718,7 +721,7 @@ public sealed class TimelineView : FrameworkElement
                 var movingSet = new HashSet<string>(_moving);
                 long d = frame - _downFrame;
                 // Moving clips are excluded from snap points so they do not snap to themselves.
-                var pts = SnapPts(S.AllClips.Where(c => movingSet.Contains(c.Id)).ToList()).ToList();
+                var pts = SnapPts((_dragBase ?? S).AllClips.Where(c => movingSet.Contains(c.Id)).ToList()).ToList();
                 long a0 = _anchorStart + d;
                 _snapLine = null;
                 if (Host!.Snapping)
@@ -752,7 +755,7 @@ public sealed class TimelineView : FrameworkElement
             case Drag.Trim:
                 // The anchor and its linked clips are excluded from snapping, so the edge does not
                 // snap to its own position.
-                long target = SnapFrame(frame, S.AllClips.Where(c => c.Id == _anchorId || (S.Find(_anchorId!)?.LinkId is { } link && c.LinkId == link)).ToList());
+                long target = SnapFrame(frame, (_dragBase ?? S).AllClips.Where(c => c.Id == _anchorId || (S.Find(_anchorId!)?.LinkId is { } link && c.LinkId == link)).ToList());
                 var tool = Host!.Tool; bool ripple = tool == EditTool.Ripple || _ctrl, linked = Host.LinkedSelection && !_alt;
                 string id = _anchorId!; bool left = _leftEdge; long aS = _anchorStart, aE = _anchorEnd;
                 Host.UpdateLive(seq =>
@@ -817,7 +820,7 @@ public sealed class TimelineView : FrameworkElement
     {
         // _drag is cleared before the capture is released, so the lost-capture handler it triggers
         // does not end the live edit a second time.
-        base.OnMouseUp(e); var drag = _drag; _drag = Drag.None; _snapLine = null; ReleaseMouseCapture();
+        base.OnMouseUp(e); var drag = _drag; _drag = Drag.None; _snapLine = null; _dragBase = null; ReleaseMouseCapture();
         switch (drag)
         {
             case Drag.Move or Drag.Trim or Drag.Roll or Drag.Slip or Drag.Slide: Host!.EndLive(); break;
@@ -836,7 +839,7 @@ public sealed class TimelineView : FrameworkElement
     }
 
     protected override void OnLostMouseCapture(MouseEventArgs e)
-    { base.OnLostMouseCapture(e); if (_drag is Drag.Move or Drag.Trim or Drag.Roll or Drag.Slip or Drag.Slide) Host!.EndLive(); _drag = Drag.None; }
+    { base.OnLostMouseCapture(e); if (_drag is Drag.Move or Drag.Trim or Drag.Roll or Drag.Slip or Drag.Slide) Host!.EndLive(); _drag = Drag.None; _dragBase = null; }
     protected override void OnMouseLeave(MouseEventArgs e) { base.OnMouseLeave(e); InvalidateVisual(); }
 
     protected override void OnMouseWheel(MouseWheelEventArgs e)
