@@ -865,7 +865,7 @@ public sealed class TimelineView : FrameworkElement
     {
         base.OnDragOver(e); e.Handled = true; if (S == null) return;
         var p = e.GetPosition(this); var row = RowAt(p.Y);
-        _dropFrame = -1;
+        _dropFrame = -1; _dropTrack = null;
         if (e.Data.GetDataPresent(MediaFormat) || e.Data.GetDataPresent(DataFormats.FileDrop) || e.Data.GetDataPresent(GeneratorFormat))
         {
             e.Effects = DragDropEffects.Copy;
