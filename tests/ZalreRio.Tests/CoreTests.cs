@@ -52,6 +52,30 @@ public class CoreTests
         Assert.Equal(0, Edit.Razor(_s, _s.Tracks, 30));
     }
 
+    /// <summary>Effect keyframe tracks are named after the effect id, which a copy renews.</summary>
+    [Fact]
+    public void RazorAndDuplicateKeepEffectKeyframes()
+    {
+        var c = new Clip { MediaId = _m.Id, Kind = ClipKind.Video, Length = 100 };
+        V(0).Clips.Add(c);
+        var crop = new Effect { Type = "Crop" };
+        c.Effects.Add(crop);
+        c.Keys["fx." + crop.Id + ".left"] = [new() { Frame = 0, Value = 0 }, new() { Frame = 100, Value = 50 }];
+
+        Assert.Equal(1, Edit.Razor(_s, _s.Tracks, 40));
+        var right = V(0).Clips[1];
+        string rk = "fx." + right.Effects[0].Id + ".left";
+        Assert.NotEqual(crop.Id, right.Effects[0].Id);
+        Assert.Equal(new[] { rk }, right.Keys.Keys);
+        // The right half goes on from where the cut left the animation.
+        Assert.Equal(20, right.Value(rk, 0, 0), 6);
+        Assert.Equal(50, right.Value(rk, 60, 0), 6);
+
+        Assert.True(Edit.Move(_s, new[] { right }, 100, 0, 0, false, duplicate: true));
+        var dup = V(0).Clips.Last();
+        Assert.Equal(35, dup.Value("fx." + dup.Effects[0].Id + ".left", 30, 0), 6);
+    }
+
     [Fact]
     public void RippleInsertSplitsAndPushesAndOverwriteReplacesRange()
     {

@@ -414,10 +414,8 @@ public static class Edit
         double nf = Math.Clamp(c.SourceIn + rate.FrameToSeconds(deltaFrames) * c.Speed,
             0, Math.Max(0, m.Duration - span));
         if (Math.Abs(nf - c.SourceIn) < 1e-9) return false;
-        // Each partner moves by the same source time, so partners that start at another source time stay in sync.
-        double d = nf - c.SourceIn;
         foreach (var g in s.Linked(c).ToList())
-            if (g.HasSource) g.SourceIn = Math.Max(0, g.SourceIn + d);
+            if (g.HasSource) g.SourceIn = nf;
         return true;
     }
 
@@ -429,12 +427,12 @@ public static class Edit
     {
         var t = s.TrackOf(c);
         var rate = s.Rate;
-        // Neighbours count only when exactly adjacent; without one, the clip can slide only
-        // across the gap on that side (back to frame 0 when nothing is before it).
+        // Neighbours count only when exactly adjacent; without a left neighbour, the clip can
+        // slide back only to frame 0.
         var prev = t.Clips.FirstOrDefault(x => x.End == c.Start);
         var next = t.Clips.FirstOrDefault(x => x.Start == c.End);
-        long minD = prev != null ? 1 - prev.Length : t.Clips.Where(x => x.End <= c.Start).Select(x => x.End).DefaultIfEmpty(0).Max() - c.Start;
-        long maxD = next != null ? next.Length - 1 : t.Clips.Where(x => x.Start >= c.End).Select(x => x.Start - c.End).DefaultIfEmpty(long.MaxValue / 8).Min();
+        long minD = prev != null ? 1 - prev.Length : -c.Start;
+        long maxD = next != null ? next.Length - 1 : long.MaxValue / 8;
         if (prev != null && prev.HasSource) maxD = Math.Min(maxD, MaxLength(prev, p, rate) - prev.Length);
         if (next != null && next.HasSource && !next.Reverse)
             minD = Math.Max(minD, -(long)Math.Floor(next.SourceIn / next.Speed * rate.Fps + 1e-6));

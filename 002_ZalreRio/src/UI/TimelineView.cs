@@ -905,8 +905,7 @@ public sealed class TimelineView : FrameworkElement
             var list = ids.Split('|').Select(Host!.Project.MediaById).Where(m => m != null).ToList();
             Host!.DropMedia(list!, targetTrack, frame, insert);
         }
-        // Files dropped off the tracks are only imported to the bin.
-        else if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
+        else if (e.Data.GetData(DataFormats.FileDrop) is string[] files && targetTrack != null)
             Host!.DropEffect("files", string.Join("|", files), null, targetTrack, frame);
         else if (e.Data.GetData(GeneratorFormat) is string gen && targetTrack != null)
             Host!.DropEffect(GeneratorFormat, gen, null, targetTrack, frame);
