@@ -98,12 +98,8 @@ namespace SkySetup
             using (var k = Registry.CurrentUser.CreateSubKey(UninstallKey))
             {
                 k.SetValue("DisplayName", "ZalreRio");
-                k.SetValue("DisplayVersion", "1.0.0");
-                k.SetValue("DisplayIcon", exe);
                 k.SetValue("InstallLocation", o.Dir);
                 k.SetValue("UninstallString", "\"" + uninstaller + "\" --uninstall");
-                k.SetValue("NoModify", 1);
-                k.SetValue("NoRepair", 1);
             }
 
             report(0.92, "Creating shortcuts…");

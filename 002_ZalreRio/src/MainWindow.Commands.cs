@@ -169,7 +169,7 @@ public partial class MainWindow
 			var media = P.MediaById(c.MediaId);
 			if (media != null)
 			{
-				m.Items.Add(UIx.Item("Reveal in Project", () => _project.SelectMedia(media)));
+				m.Items.Add(UIx.Item("Reveal in Project", () => { _selectBinTab(0); _project.SelectMedia(media); }));
 				m.Items.Add(UIx.Item("Match Frame (open in Source)", MatchFrame, "F"));
 			}
 		}

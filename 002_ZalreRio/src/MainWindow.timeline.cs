@@ -262,6 +262,7 @@ public partial class MainWindow
         _props.Rebuild();
         _markers.Refresh(Seq);
         _history.Refresh(_hist);
+        _project.Refresh();
         RefreshSeqTabs();
         // Setting -1 makes the next tick redraw the readouts even if the frame number hasn't
         // changed.
@@ -299,7 +300,7 @@ public partial class MainWindow
             row.Children.Add(new Ico("sequence", 14) { Margin = new Thickness(0, 0, 6, 0) });
             row.Children.Add(new TextBlock { Text = seq.Name });
             btn.Content = row;
-            btn.Click += (_, _) => ActivateSequence(seq);
+            btn.Click += (_, _) => { btn.IsChecked = true; ActivateSequence(seq); };
             btn.MouseDoubleClick += (_, _) => SequenceSettings(seq);
             btn.ContextMenu = SequenceMenu(seq);
             _seqTabs.Children.Add(btn);

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using ZalreRio.Core;
@@ -16,23 +15,12 @@ public sealed class ProjectPanel : DockPanel
 {
     readonly MainWindow W;
     readonly ListBox _list;
-    readonly TextBlock _count = new() { FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
     Point _down;
     bool _pressed;
 
     public ProjectPanel(MainWindow w)
     {
         W = w;
-        var head = new DockPanel { Margin = new Thickness(12, 6, 8, 4) };
-        var add = new Button { Style = UIx.R<Style>("IconBtn"), Content = new Ico("plus", 16), ToolTip = "New item" };
-        add.Click += (_, _) => { var m = W.NewItemMenu(); m.PlacementTarget = add; m.Placement = PlacementMode.Bottom; m.IsOpen = true; };
-        DockPanel.SetDock(add, Dock.Right);
-        head.Children.Add(add);
-        _count.Foreground = UIx.R<Brush>("Text3");
-        head.Children.Add(_count);
-        DockPanel.SetDock(head, Dock.Top);
-        Children.Add(head);
-
         _list = new ListBox { Style = UIx.R<Style>("CleanList"), SelectionMode = SelectionMode.Extended, Padding = new Thickness(6, 0, 6, 6) };
         Children.Add(_list);
         _list.MouseDoubleClick += (_, e) =>
@@ -101,7 +89,6 @@ public sealed class ProjectPanel : DockPanel
             Add(s, new Ico("sequence", 20) { Foreground = UIx.R<Brush>(s.Id == p.ActiveSequenceId ? "Accent" : "Text3") },
                 s.Name, $"Sequence  ·  {s.Width}×{s.Height}  ·  {s.Rate} fps", false);
         foreach (ListBoxItem i in _list.Items) if (keep.Contains(Id(i))) i.IsSelected = true;
-        _count.Text = $"{p.Media.Count} item{(p.Media.Count == 1 ? "" : "s")}";
     }
 
     static string Id(ListBoxItem i) => i.Tag switch { MediaItem m => m.Id, Sequence s => s.Id, _ => "" };
