@@ -137,6 +137,11 @@ public class CoreTests
         Assert.Equal(1.5 + 10 / 30.0, b.SourceIn, 6);
         Assert.Equal(40, b.Start);
 
+        // A reversed left clip ends on SourceIn: rolling reads earlier source, down to 0.
+        var r = Put(V(1), 0, 30, srcIn: 0.2); r.Reverse = true; var q = Put(V(1), 30, 30);
+        Assert.True(Edit.Roll(_s, _p, r, q, 10));
+        Assert.Equal((36L, 0.0), (r.Length, Math.Round(r.SourceIn, 6)));
+
         // Slide moves b between its neighbours; c's animation follows its content.
         c.Keys["Opacity"] = [new Keyframe { Frame = 15, Value = 50 }];
         Assert.True(Edit.Slide(_s, _p, b, 6));

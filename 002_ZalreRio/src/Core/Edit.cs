@@ -384,12 +384,16 @@ public static class Edit
         long minD = 1 - left.Length;   // left can shrink to 1, right can grow back to start
         long maxD = right.Length - 1;  // right can shrink to 1, left can grow back to end
         // The left clip cannot extend past its media; the right clip cannot start before its
-        // source's first frame.
-        if (left.HasSource) maxD = Math.Min(maxD, MaxLength(left, p, rate) - left.Length);
+        // source's first frame. A reversed clip reads its media the other way round.
+        if (left.HasSource && !left.Reverse) maxD = Math.Min(maxD, MaxLength(left, p, rate) - left.Length);
+        else if (left.HasSource) maxD = Math.Min(maxD, (long)Math.Floor(left.SourceIn / left.Speed * rate.Fps + 1e-6));
         if (right.HasSource && !right.Reverse)
             minD = Math.Max(minD, -(long)Math.Floor(right.SourceIn / right.Speed * rate.Fps + 1e-6));
+        else if (right.HasSource) minD = Math.Max(minD, -(MaxLength(right, p, rate) - right.Length));
         delta = Math.Clamp(delta, minD, maxD);
         if (delta == 0) return false;
+        // A reversed left clip ends on SourceIn, so growing it reads earlier source.
+        if (left.HasSource && left.Reverse) left.SourceIn -= rate.FrameToSeconds(delta) * left.Speed;
         left.Length += delta;
         right.Start += delta;
         right.Length -= delta;
@@ -433,11 +437,14 @@ public static class Edit
         var next = t.Clips.FirstOrDefault(x => x.Start == c.End);
         long minD = prev != null ? 1 - prev.Length : -c.Start;
         long maxD = next != null ? next.Length - 1 : long.MaxValue / 8;
-        if (prev != null && prev.HasSource) maxD = Math.Min(maxD, MaxLength(prev, p, rate) - prev.Length);
+        if (prev != null && prev.HasSource && !prev.Reverse) maxD = Math.Min(maxD, MaxLength(prev, p, rate) - prev.Length);
+        else if (prev != null && prev.HasSource) maxD = Math.Min(maxD, (long)Math.Floor(prev.SourceIn / prev.Speed * rate.Fps + 1e-6));
         if (next != null && next.HasSource && !next.Reverse)
             minD = Math.Max(minD, -(long)Math.Floor(next.SourceIn / next.Speed * rate.Fps + 1e-6));
+        else if (next != null && next.HasSource) minD = Math.Max(minD, -(MaxLength(next, p, rate) - next.Length));
         delta = Math.Clamp(delta, minD, maxD);
         if (delta == 0) return false;
+        if (prev != null && prev.HasSource && prev.Reverse) prev.SourceIn -= rate.FrameToSeconds(delta) * prev.Speed;
         if (prev != null) prev.Length += delta;
         c.Start += delta;
         if (next != null)
