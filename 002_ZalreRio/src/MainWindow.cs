@@ -212,7 +212,7 @@ public partial class MainWindow : ITimelineHost
             foreach ((long s, long e) in holes.AsEnumerable().Reverse())
             {
                 long len = e - s;
-                foreach (Clip c in Seq.AllClips)
+                foreach (Clip c in Seq.Tracks.Where(t => !t.Locked).SelectMany(t => t.Clips))
                 {
                     if (c.Start >= e)
                     {

@@ -40,6 +40,7 @@ public partial class MainWindow
         };
         _seqTime.MouseLeftButtonDown += (_, _) =>
         {
+            if (Seq == null) return;
             // Relative input needs a leading sign; "+24" moves 24 frames forward from the playhead
             // and "-30" moves back, clamped so it never seeks before frame 0. Anything else is
             // parsed as a timecode at the sequence rate.

@@ -127,7 +127,7 @@ public static class ProjectIO
     }
 
     /// <summary>dB ↔ gain factor (1.0 = 0 dB). -60 dB and below counts as silence.</summary>
-    public static double GainToDb(double g) => g <= 0.0001 ? -60 : 20 * System.Math.Log10(g);
+    public static double GainToDb(double g) => g <= 0.001 ? -60 : 20 * System.Math.Log10(g);
     /// <summary>
     /// At or below -60 dB the gain is exactly 0, so the two functions round-trip only above that
     /// floor.

@@ -41,7 +41,7 @@ public static class Hardware
                 good = true;
             }
             catch { good = false; }
-            _ok[encoder] = good;
+            lock (_ok) _ok[encoder] = good;
             return good;
         }
         finally { Gate.Release(); }
@@ -64,7 +64,8 @@ public static class Hardware
     public static string Summary()
     {
         if (_ok == null) return "Detecting…";
-        var found = _ok.Where(k => k.Value).Select(k => k.Key).ToList();
+        List<string> found;
+        lock (_ok) found = _ok.Where(k => k.Value).Select(k => k.Key).ToList();
         return found.Count == 0 ? "CPU encoding" : string.Join(", ", found);
     }
 }

@@ -432,10 +432,8 @@ public sealed class PlaybackEngine : IDisposable
     {
         lock (_outLock)
         {
-            // The front buffer is reallocated only when the size changes. Otherwise it is
-            // overwritten in place.
-            if (_front == null || _front.Length != canvas.Length) _front = new uint[canvas.Length];
-            Array.Copy(canvas, _front, canvas.Length);
+            // Each frame gets a fresh front buffer, so one the UI took is never overwritten.
+            _front = (uint[])canvas.Clone();
             _frontW = w; _frontH = h; NewFrame = true; _lastPublishTick = Environment.TickCount64;
         }
         // Raised outside the lock, so handlers cannot block Publish or TakeFrame.
@@ -470,7 +468,7 @@ public sealed class PlaybackEngine : IDisposable
                     // _playing is cleared before Play so Play does not run Pause, which would
                     // raise events and request a scrub frame. Play then restarts from the In point
                     // with a fresh clock and audio.
-                    if (f >= end) { if (LoopPlayback) { Interlocked.Exchange(ref _frame, s.InPoint ?? 0); _playing = false; DisposeAudio(); Play(); continue; } Interlocked.Exchange(ref _frame, end); Pause(); continue; }
+                    if (f >= end) { if (LoopPlayback) { Interlocked.Exchange(ref _frame, s.InPoint ?? 0); _playing = false; DisposeAudio(); Play(Speed); continue; } Interlocked.Exchange(ref _frame, end); Pause(); continue; }
                     if (f < 0) { Interlocked.Exchange(ref _frame, 0); Pause(); continue; }
                     if (f != _lastRendered)
                     {

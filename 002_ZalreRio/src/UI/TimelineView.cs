@@ -382,7 +382,7 @@ public sealed class TimelineView : FrameworkElement
     void DrawHeaders(DrawingContext dc, List<Row> rows, double h)
     {
         dc.DrawRectangle(BgHeader, null, new Rect(0, RulerH, HeaderW, h));
-        dc.PushClip(new RectangleGeometry(new Rect(0, RulerH, HeaderW, Math.Max(0, h - RulerH))));
+        dc.PushClip(new RectangleGeometry(new Rect(0, RulerH, Math.Max(HeaderW, ActualWidth), Math.Max(0, h - RulerH))));
         foreach (var r in rows)
         {
             if (r.Top > h || r.Top + r.Height < RulerH) continue;

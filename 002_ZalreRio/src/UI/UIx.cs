@@ -33,6 +33,7 @@ public static class UIx
         Func<double, double> toDisplay = null)
     {
         // identity display curve by default
+        bool identity = toDisplay == null;
         toDisplay ??= v => v;
         var row = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 14, 0) };
@@ -59,9 +60,9 @@ public static class UIx
                 // The typed value is what the readout shows. For a non-identity display curve, scan the
                 // slider range for the value whose readout comes closest.
                 double val = d;
-                // Treated as the identity curve when f(0)=0 and f(1)=1; any other curve takes the
+                // Only the default curve is the identity; any curve the caller gives takes the
                 // scan below.
-                if (toDisplay(1) != 1 || toDisplay(0) != 0)
+                if (!identity)
                 {
                     double best = min, bestErr = double.MaxValue;
                     // 401 evenly spaced probes across min..max; with min=0, max=100 the step is
