@@ -76,7 +76,7 @@ namespace SkySetup
             report(0, "Unpacking files…");
             using (var s = typeof(Installer).Assembly.GetManifestResourceStream("payload.zip"))
             {
-                if (s == null) throw new InvalidOperationException("This setup holds no payload.zip. Build it again with 001_SkySetup/payload.zip in place (see README).");
+                if (s == null) throw new InvalidOperationException("This setup holds no payload.zip. Build it again with SkySetup/payload.zip in place (see README).");
                 using (var zip = new ZipArchive(s, ZipArchiveMode.Read))
                 {
                     long total = 1, done = 0;
