@@ -50,7 +50,7 @@ public static class Edit
         // Example: Duration 10 s, SourceIn 4 s, Speed 2, 30 fps gives 6 / 2 * 30 = 90 frames. The
         // 1e-6 stops an exact value such as 89.9999999 flooring one frame short.
         double avail = m.Duration - c.SourceIn;
-        return Math.Max(1, (long)Math.Floor(avail / c.Speed * rate.Fps + 1e-6));
+        return Math.Max(MinLength, (long)Math.Floor(avail / c.Speed * rate.Fps + 1e-6));
     }
 
     public static Clip? Split(Track t, Clip c, long frame, FrameRate rate)
@@ -299,7 +299,7 @@ public static class Edit
             if (t == null || t.Locked) return false;
             if (leftEdge)
             {
-                long maxShrink = g.Length - 1;
+                long maxShrink = g.Length - MinLength;
                 long minGrow;
                 // Forward media can grow left only by the source before SourceIn. Example:
                 // SourceIn 1 s, Speed 1, 25 fps allows -25 frames.
@@ -319,7 +319,7 @@ public static class Edit
             }
             else
             {
-                long minShrink = 1 - g.Length;
+                long minShrink = MinLength - g.Length;
                 long maxGrow;
                 if (g.HasSource && !g.Reverse) maxGrow = MaxLength(g, p, rate) - g.Length;
                 else if (g.HasSource) maxGrow = (long)Math.Floor(g.SourceIn / g.Speed * rate.Fps + 1e-6);
@@ -381,8 +381,8 @@ public static class Edit
         var rate = s.Rate;
         // Only clips that touch exactly can be rolled.
         if (left.End != right.Start) return false;
-        long minD = 1 - left.Length;   // left can shrink to 1, right can grow back to start
-        long maxD = right.Length - 1;  // right can shrink to 1, left can grow back to end
+        long minD = MinLength - left.Length;   // left can shrink to 1, right can grow back to start
+        long maxD = right.Length - MinLength;  // right can shrink to 1, left can grow back to end
         // The left clip cannot extend past its media; the right clip cannot start before its
         // source's first frame. A reversed clip reads its media the other way round.
         if (left.HasSource && !left.Reverse) maxD = Math.Min(maxD, MaxLength(left, p, rate) - left.Length);
@@ -435,8 +435,8 @@ public static class Edit
         // slide back only to frame 0.
         var prev = t.Clips.FirstOrDefault(x => x.End == c.Start);
         var next = t.Clips.FirstOrDefault(x => x.Start == c.End);
-        long minD = prev != null ? 1 - prev.Length : -c.Start;
-        long maxD = next != null ? next.Length - 1 : long.MaxValue / 8;
+        long minD = prev != null ? MinLength - prev.Length : -c.Start;
+        long maxD = next != null ? next.Length - MinLength : long.MaxValue / 8;
         if (prev != null && prev.HasSource && !prev.Reverse) maxD = Math.Min(maxD, MaxLength(prev, p, rate) - prev.Length);
         else if (prev != null && prev.HasSource) maxD = Math.Min(maxD, (long)Math.Floor(prev.SourceIn / prev.Speed * rate.Fps + 1e-6));
         if (next != null && next.HasSource && !next.Reverse)
@@ -467,7 +467,7 @@ public static class Edit
     /// </summary>
     public static bool RateStretch(Sequence s, Project p, Clip c, long newLength, bool fromLeft)
     {
-        if (newLength < 1) return false;
+        if (newLength < MinLength) return false;
         _ = s.TrackOf(c);
         var rate = s.Rate;
         double srcDur = rate.FrameToSeconds(c.Length) * c.Speed;
@@ -510,7 +510,7 @@ public static class Edit
             long oldEnd = g.End;
             g.Speed = Math.Clamp(speed, 0.01, 100.0);
             g.Reverse = reverse;
-            g.Length = Math.Max(1, (long)Math.Round(srcDur / g.Speed * rate.Fps));
+            g.Length = Math.Max(MinLength, (long)Math.Round(srcDur / g.Speed * rate.Fps));
             long delta = g.End - oldEnd;
             if (ripple)
             {
@@ -524,7 +524,7 @@ public static class Edit
                 // below 1 frame.
                 var next = t.Clips.Where(x => x != g && x.Start >= oldEnd).OrderBy(x => x.Start).FirstOrDefault();
                 if (next != null && g.End > next.Start)
-                    g.Length = Math.Max(1, next.Start - g.Start);
+                    g.Length = Math.Max(MinLength, next.Start - g.Start);
             }
             t.Sort();
         }
@@ -534,7 +534,7 @@ public static class Edit
     public static void Delete(Sequence s, IList<Clip> clips, bool ripple)
     {
         // Spans are captured before removal, while each clip still reports its position.
-        var spans = clips.Select(c => ((long)c.Start, (long)c.End)).ToList();
+        var spans = clips.Select(c => (c.Start, c.End)).ToList();
         foreach (var c in clips) s.TrackOf(c)?.Clips.Remove(c);
         if (!ripple || spans.Count == 0) return;
         // Ripple close: merge the deleted spans and remove each from everything downstream,
@@ -668,7 +668,7 @@ public static class Edit
         var list = new List<Clip>();
         // Images have no duration, so they default to 5 seconds from srcIn.
         if (srcOut < 0) srcOut = m.Kind == MediaKind.Image ? srcIn + 5 : m.Duration;
-        long len = Math.Max(1, rate.SecondsToFrameFloor(srcOut - srcIn));
+        long len = Math.Max(MinLength, rate.SecondsToFrameFloor(srcOut - srcIn));
         // Video with audio gets one shared link id so the two clips move and trim together.
         string? link = m.Kind == MediaKind.Video && m.HasAudio ? NewId() : null;
         if (m.Kind == MediaKind.Video)

@@ -321,8 +321,7 @@ public sealed class Clip
         var span = rate.FrameToSeconds(Length) * Speed;
         // Reversed clips read backward from the source out point; with SourceIn 10, Length 60 at
         // 30 fps and speed 2 the head maps to 14 s.
-        var t = Reverse ? SourceIn + span - localSeconds : SourceIn + localSeconds;
-        return t;
+        return Reverse ? SourceIn + span - localSeconds : SourceIn + localSeconds;
     }
 
     /// <summary>
@@ -344,11 +343,11 @@ public sealed class Clip
             if (localFrame < a.Frame || localFrame > b.Frame) continue;
             // The easing of the left keyframe decides a hold, which keeps its value until the next
             // key.
-            if (a.Ease == 2) return a.Value;
+            if (a.Ease == Interp.Hold) return a.Value;
             // The Max(1, ...) keeps two keys on the same frame from dividing by zero.
             var u = (localFrame - a.Frame) / Math.Max(1, b.Frame - a.Frame);
             // Smoothstep applies if either neighbour is bezier; e.g. u = 0.25 becomes 0.15625.
-            if (a.Ease == 1 || b.Ease == 1) u = u * u * (3 - 2 * u);
+            if (a.Ease == Interp.Smooth || b.Ease == Interp.Smooth) u = u * u * (3 - 2 * u);
             return a.Value + (b.Value - a.Value) * u;
         }
         return staticValue;

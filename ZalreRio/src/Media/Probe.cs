@@ -76,8 +76,7 @@ public static class Probe
             double fps = ParseRate(Str(v, "avg_frame_rate"));
             if (fps <= 0 || fps > 240) fps = ParseRate(Str(v, "r_frame_rate"));
             if (fps <= 0 || fps > 240) fps = 30;
-            var rate = FrameRate.FromDouble(fps);
-            item.FrameRate = rate.FfRate;
+            item.FrameRate = FrameRate.FromDouble(fps).FfRate;
             // The duration falls back in order: container, then video stream, then audio stream.
             if (dur <= 0 && v.TryGetProperty("duration", out var vd))
                 double.TryParse(vd.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out dur);

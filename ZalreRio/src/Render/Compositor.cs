@@ -84,25 +84,25 @@ public sealed class Compositor
 
             // Default fade-in/out for clips without an explicit transition.
             double fade = 1;
-            string? funcType = null;
+            string? fadeType = null;
             // A clip that touches a neighbour at this edge gets no default fade there, because the
             // cut or the transition handles that side.
-            bool hasTA = t.Clips.Any(x => x.End == c.Start && x != c);
-            bool hasTB = t.Clips.Any(x => x.Start == c.End && x != c);
-            if (c.In != null && !hasTA && frame < c.Start + c.In.Frames) { fade = (frame - c.Start + .5) / c.In.Frames; funcType = c.In.Type; }
+            bool touchesPrev = t.Clips.Any(x => x.End == c.Start && x != c);
+            bool touchesNext = t.Clips.Any(x => x.Start == c.End && x != c);
+            if (c.In != null && !touchesPrev && frame < c.Start + c.In.Frames) { fade = (frame - c.Start + .5) / c.In.Frames; fadeType = c.In.Type; }
             // When the in and out fades overlap, the smaller one wins, and the out type is chosen.
-            if (c.Out != null && !hasTB && frame >= c.End - c.Out.Frames) { fade = Math.Min(fade, (c.End - frame - .5) / c.Out.Frames); funcType = c.Out.Type; }
+            if (c.Out != null && !touchesNext && frame >= c.End - c.Out.Frames) { fade = Math.Min(fade, (c.End - frame - .5) / c.Out.Frames); fadeType = c.Out.Type; }
             fade = Math.Clamp(fade, 0, 1);
 
             if (c.Kind == ClipKind.Adjustment) { ApplyAdjustment(c, frame, W, H, k, canvas, fade); continue; }
 
             // fade-to-black / fade-to-white at the clip's free edge
-            if (funcType == "DipToBlack" || funcType == "DipToWhite")
+            if (fadeType == "DipToBlack" || fadeType == "DipToWhite")
             {
                 var layer = Temp(canvas.Length);
                 DrawClip(p, s, c, frame, W, H, k, layer, frames, 1, 0, 0, 1, true);
                 var dip = Temp(canvas.Length);
-                Array.Fill(dip, funcType == "DipToWhite" ? 0xFFFFFFFFu : 0xFF000000u);
+                Array.Fill(dip, fadeType == "DipToWhite" ? 0xFFFFFFFFu : 0xFF000000u);
                 // For a dip, the fade value mixes the clip toward a solid colour instead of toward
                 // transparency, and then the clip is drawn at full opacity.
                 Pixels.Mix(dip, layer, layer, fade);

@@ -36,7 +36,7 @@ public sealed class ExportSettings
         double audio = AudioKbps * 1000 / 8.0 * seconds;
         // WAV output is 16-bit stereo PCM at 48 kHz, so the size depends only on length. That is
         // 192,000 bytes per second, whatever the bitrate setting.
-        if (Format == "WAV") return (long)(48000 * 2 * 2 * seconds);
+        if (Format == "WAV") return (long)(AudioMixer.Rate * 2 * 2 * seconds);
         if (AudioOnly) return (long)audio;
         // Bitrates scale by pixel count from a 1080p base. At Quality 80, H.264 at 1080p is 5 +
         // 0.8 * 15 = 17 Mbps, or about 2.1 MB/s.
@@ -146,7 +146,7 @@ public static class Exporter
     public static void MixdownWav(Project p, Sequence s, long from, long to, string path, CancellationToken ct, Action<double>? progress = null)
     {
         var mixer = new AudioMixer();
-        long sr = 48000;
+        long sr = AudioMixer.Rate;
         long fromS = (long)Math.Round(s.Rate.FrameToSeconds(from) * sr);
         long toS = (long)Math.Round(s.Rate.FrameToSeconds(to) * sr);
         long frames = Math.Max(0, toS - fromS);
@@ -164,12 +164,12 @@ public static class Exporter
         // The byte rate is 48000 * 8 = 384,000 and the block align is 8 bytes per sample frame.
         bw.Write((int)(sr * 8)); bw.Write((short)8); bw.Write((short)32);
         bw.Write("data"u8); bw.Write((uint)Math.Min(uint.MaxValue, dataBytes));
-        var chunk = new float[48000 * 2];
+        var chunk = new float[AudioMixer.Rate * 2];
         var bytes = new byte[chunk.Length * 4];
-        for (long f = 0; f < frames; f += 48000)
+        for (long f = 0; f < frames; f += AudioMixer.Rate)
         {
             ct.ThrowIfCancellationRequested();
-            int n = (int)Math.Min(48000, frames - f);
+            int n = (int)Math.Min(AudioMixer.Rate, frames - f);
             mixer.Mix(p, s, fromS + f, chunk, n);
             // Overlapping clips can sum past full scale, so samples are clamped to the float range
             // [-1, 1].

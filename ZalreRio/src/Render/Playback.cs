@@ -88,12 +88,12 @@ internal sealed class ScrubSource : IFrameSource
 
         // A live decoder parked near this frame serves it cheaply — with a wider reach while the requests move
         // forward in small steps. Flow-blur frames always take the single-frame grab below.
-        var now = _lastReq.TryGetValue(c.Id, out var prev) && frame > prev && frame - prev <= 120;
+        var movingForward = _lastReq.TryGetValue(c.Id, out var prev) && frame > prev && frame - prev <= 120;
         _lastReq[c.Id] = frame;
         var live = blur is { Flow: true } ? null : Parked?.Find(c, m, w, h);
         // A parked decoder may serve frames up to 75 ahead while playback moves forward, and only
         // 8 otherwise. This keeps random seeks from waiting on a long decode-through.
-        if (live is { Error: null } && live.CanServe(frame, now ? 75 : 8))
+        if (live is { Error: null } && live.CanServe(frame, movingForward ? 75 : 8))
             if (live.Get(frame, 600) is { } got)
             { var clone = (uint[])got.Clone(); Put(key, clone); return clone; }
 
@@ -101,7 +101,7 @@ internal sealed class ScrubSource : IFrameSource
         // decoder at this frame so the next ones come off it.
         var dec = Assets.GrabFrame(m, t, w, h, default, blur, c.Speed).GetAwaiter().GetResult();
         if (dec != null) Put(key, dec);
-        if (now && Parked != null && !c.Reverse && blur is not { Flow: true })
+        if (movingForward && Parked != null && !c.Reverse && blur is not { Flow: true })
             try { Parked.Ensure(c, m, frame, w, h); } catch { }
         return dec;
     }
@@ -138,13 +138,13 @@ internal sealed class ScrubSource : IFrameSource
                 var p00 = src[y0 * sw + x0]; var p01 = src[y0 * sw + x1]; var p10 = src[y1 * sw + x0]; var p11 = src[y1 * sw + x1];
                 uint outpx = 0;
                 // All four byte lanes are blended, alpha included, each by the same weights.
-                for (int sh2 = 0; sh2 < 32; sh2 += 8)
+                for (int shift = 0; shift < 32; shift += 8)
                 {
-                    int top = (int)((p00 >> sh2 & 255) * (256 - wx) + (p01 >> sh2 & 255) * wx);
-                    int bot = (int)((p10 >> sh2 & 255) * (256 - wx) + (p11 >> sh2 & 255) * wx);
+                    int top = (int)((p00 >> shift & 255) * (256 - wx) + (p01 >> shift & 255) * wx);
+                    int bot = (int)((p10 >> shift & 255) * (256 - wx) + (p11 >> shift & 255) * wx);
                     // The horizontal and vertical weights each sum to 256. The product therefore
                     // carries a 65536 scale, which the shift by 16 removes.
-                    outpx |= (uint)(((top * (256 - wy) + bot * wy) >> 16 & 255) << sh2);
+                    outpx |= (uint)(((top * (256 - wy) + bot * wy) >> 16 & 255) << shift);
                 }
                 dst[y * w + x] = outpx;
             }
@@ -158,7 +158,7 @@ internal sealed class ScrubSource : IFrameSource
 internal sealed class TimelineAudio : ISampleProvider
 {
     private readonly PlaybackEngine _e;
-    public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
+    public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(AudioMixer.Rate, 2);
     public long Pos;                       // playhead in output samples
     private float[] _tmp = new float[8192];
 
@@ -331,9 +331,9 @@ public sealed class PlaybackEngine : IDisposable
             // start frame needs.
             _comp.Compose(p, s, start, W, H, new uint[W * H], need);
             var t0 = Stopwatch.StartNew();
-            foreach (var (c, m, ms, w, h) in need.Needed) _play.Ensure(c, m, ms, w, h);   // start ALL decoders first: concurrent pre-roll
-            foreach (var (c, m, ms, w, h) in need.Needed)
-                _play.Find(c, m, w, h)?.Get(ms, Math.Max(10, 900 - (int)t0.ElapsedMilliseconds));   // ..then pay for the warm-up in parallel
+            foreach (var (c, m, seqFrame, w, h) in need.Needed) _play.Ensure(c, m, seqFrame, w, h);   // start ALL decoders first: concurrent pre-roll
+            foreach (var (c, m, seqFrame, w, h) in need.Needed)
+                _play.Find(c, m, w, h)?.Get(seqFrame, Math.Max(10, 900 - (int)t0.ElapsedMilliseconds));   // ..then pay for the warm-up in parallel
         }
 
         // Clock starts NOW, anchored at the start frame.
@@ -345,7 +345,7 @@ public sealed class PlaybackEngine : IDisposable
             {
                 // Audio starts at the sample matching the start frame. For example, frame 48 at 24
                 // fps is 2 s, which gives 96000 at 48 kHz.
-                _audio = new TimelineAudio(this) { Pos = (long)Math.Round(s.Rate.FrameToSeconds(start) * 48000.0) };
+                _audio = new TimelineAudio(this) { Pos = (long)Math.Round(s.Rate.FrameToSeconds(start) * AudioMixer.Rate) };
                 _audioStartSample = _audio.Pos;
                 // Seeds the watermark so ClockFrame does not read a stale position from a previous
                 // play.
@@ -406,7 +406,7 @@ public sealed class PlaybackEngine : IDisposable
             {
                 // Example: 48000 samples fed past the start with sinceFed = 0.01 s gives 1.0 -
                 // 0.06 + 0.01 = 0.95 s.
-                double playedSec = (fed - _audioStartSample) / 48000.0;
+                double playedSec = (fed - _audioStartSample) / (double)AudioMixer.Rate;
                 double sinceFed = (Stopwatch.GetTimestamp() - Interlocked.Read(ref _fedTick)) / (double)Stopwatch.Frequency;
                 sec = Math.Max(0, playedSec - AudioLatency + Math.Min(sinceFed, AudioLatency));
                 // Starvation: the device hasn't pulled for half a second. Never freeze the picture to match it.
@@ -560,7 +560,7 @@ public sealed class PlaybackEngine : IDisposable
                     var need = new CollectSource();
                     long f = Frame;
                     _comp.Compose(p, s, f, w, h, canvas, need);
-                    foreach (var (c, m, ms, cw, ch) in need.Needed) _play.Ensure(c, m, ms, cw, ch);
+                    foreach (var (c, m, seqFrame, cw, ch) in need.Needed) _play.Ensure(c, m, seqFrame, cw, ch);
                 }
                 _wake.WaitOne(30);
             }
