@@ -11,7 +11,7 @@ public class ExportPlanTests
     {
         var defaults = new ExportSettings { Format = "HEVC", Quality = 61, UseGpu = false, AudioKbps = 192, BitrateMbps = 7.5, Preset = "P",
             Width = 640, Height = 360, From = 5, To = 9, Path = @"C:\old.mp4" };
-        var e = IncomingPlan.Shape(new Sequence { Width = 1281, Height = 719 }, defaults);
+        var e = ExportPlan.Shape(new Sequence { Width = 1281, Height = 719 }, defaults);
 
         Assert.Equal(("HEVC", 61, false, 192, 7.5, "P"), (e.Format, e.Quality, e.UseGpu, e.AudioKbps, e.BitrateMbps, e.Preset));
         Assert.Equal((1280, 718, 0L, 0L, ""), (e.Width, e.Height, e.From, e.To, e.Path));

@@ -174,7 +174,7 @@ public static class Dialogs
             var b = new Button { Style = R<Style>("Secondary"), Content = pv + "%", Padding = new Thickness(9, 3, 9, 3), Margin = new Thickness(0, 0, 6, 6) };
             // Clicking a preset button sets the speed text, and the TextChanged handler then
             // updates the duration.
-            int pp = pv; b.Click += (_, _) => sb.Text = pp.ToString();
+            b.Click += (_, _) => sb.Text = pv.ToString();
             presets.Children.Add(b);
         }
         p.Children.Add(presets);

@@ -406,7 +406,7 @@ public sealed class EffectControls : DockPanel
         italic.Click += (_, _) => TitleEdit("Italic", x => x.Italic = italic.IsChecked == true);
         styleRow.Children.Add(bold); styleRow.Children.Add(italic);
         styleRow.Children.Add(new Border { Width = 10 });
-        var align = UIx.SegGroup(new[] { ((object)"Left", "Align left"), ((object)"Center", "Center"), ((object)"Right", "Align right") },
+        var align = UIx.SegGroup(new[] { ((object)"Left", "Align left"), ("Center", "Center"), ("Right", "Align right") },
             t.Align, i => TitleEdit("Align", x => x.Align = i));
         align.Margin = new Thickness(0);
         styleRow.Children.Add(align);

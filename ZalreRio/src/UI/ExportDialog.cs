@@ -69,7 +69,7 @@ namespace ZalreRio.UI
             _p = p;
             _s = s;
 
-            _e = IncomingPlan.Shape(_s, new ExportSettings());
+            _e = ExportPlan.Shape(_s, new ExportSettings());
             _e.Path = PickOutputName(projectPath, s.Name + _e.Extension);
             SetTitle("Export");
             FooterText = "SkyEditing Master";
@@ -142,11 +142,11 @@ namespace ZalreRio.UI
             _estimate = new TextBlock { Foreground = UIx.R<Brush>("Text3"), FontSize = 12.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 4) };
 
             _settings = new StackPanel { Margin = new Thickness(0, 14, 0, 0), Width = 560 };
-            _settings.Children.Add(pb("Preset"));
+            _settings.Children.Add(Caption("Preset"));
             _settings.Children.Add(_preset);
-            _settings.Children.Add(pb("Format"));
+            _settings.Children.Add(Caption("Format"));
             _settings.Children.Add(_format);
-            _settings.Children.Add(pb("File"));
+            _settings.Children.Add(Caption("File"));
             DockPanel.SetDock(browse, Dock.Right);
             _settings.Children.Add(new DockPanel
             {
@@ -164,19 +164,19 @@ namespace ZalreRio.UI
             wh.Children.Add(new TextBlock { Text = " × ", Foreground = UIx.R<Brush>("Text3"), FontSize = 13, VerticalAlignment = VerticalAlignment.Center });
             DockPanel.SetDock(_h, Dock.Left); _h.Width = 110;
             wh.Children.Add(_h);
-            _settings.Children.Add(pb("Size (width × height)"));
+            _settings.Children.Add(Caption("Size (width × height)"));
             _settings.Children.Add(wh);
-            _settings.Children.Add(pb("Range"));
+            _settings.Children.Add(Caption("Range"));
             _settings.Children.Add(_range);
-            _settings.Children.Add(pb("Quality"));
+            _settings.Children.Add(Caption("Quality"));
             var q = new DockPanel { Margin = new Thickness(0, 4, 0, 0) };
             DockPanel.SetDock(_quality, Dock.Left);
             q.Children.Add(_quality);
             q.Children.Add(qlabel);
             _settings.Children.Add(q);
-            _settings.Children.Add(pb("Video bitrate (Mb/s)  —  sets the file size"));
+            _settings.Children.Add(Caption("Video bitrate (Mb/s)  —  sets the file size"));
             _settings.Children.Add(_bitrate);
-            _settings.Children.Add(pb(" "));
+            _settings.Children.Add(Caption(" "));
             var gpuRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             gpuRow.Children.Add(_gpu);
             gpuRow.Children.Add(new TextBlock { Text = "   Use VAAPI hardware encoding (Intel / AMD / ARM)", Foreground = UIx.R<Brush>("Text2"), FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center, MaxWidth = 480 });
@@ -252,8 +252,7 @@ namespace ZalreRio.UI
 
         private void FixExtension()
         {
-            string f = Formats[Math.Max(0, _format.SelectedIndex)].Format;
-            _e.Format = f;
+            _e.Format = Formats[Math.Max(0, _format.SelectedIndex)].Format;
             // ChangeExtension can throw on malformed path text. In that case the path is left as
             // typed.
             try { _path.Text = Path.ChangeExtension(_path.Text, _e.Extension); } catch { }
@@ -394,6 +393,6 @@ namespace ZalreRio.UI
             }
         }
 
-        internal static TextBlock pb(string t) => new TextBlock { Text = t, Foreground = UIx.R<Brush>("Text3"), FontSize = 11.5, Margin = new Thickness(0, 10, 0, 5) };
+        internal static TextBlock Caption(string t) => new TextBlock { Text = t, Foreground = UIx.R<Brush>("Text3"), FontSize = 11.5, Margin = new Thickness(0, 10, 0, 5) };
     }
 }

@@ -4,7 +4,7 @@ using ZalreRio.Render;
 namespace ZalreRio.UI;
 
 /// <summary>The settings an export of a sequence starts from. Free of WPF types (it is tested on its own).</summary>
-public static class IncomingPlan
+public static class ExportPlan
 {
     /// <summary>A fresh <see cref="ExportSettings"/>, so the dialog's edits never reach <paramref name="defaults"/>:
     /// format, quality, GPU, audio bitrate, video bitrate and preset from the defaults; the sequence's size

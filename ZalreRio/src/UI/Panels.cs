@@ -33,17 +33,17 @@ public sealed class EffectsPanel : DockPanel
         var sections = new global::System.Collections.Generic.List<(string, global::System.Collections.Generic.List<(string name, string kind, string arg, string icon)>)>();
         foreach (var g in Fx.All.GroupBy(f => f.Category))
             sections.Add(("Video Effects · " + g.Key,
-                g.Select(f => (f.Name, "SkyEditEffect", f.Type, "fx")).ToList()));
+                g.Select(f => (f.Name, TimelineView.EffectFormat, f.Type, "fx")).ToList()));
         sections.Add(("Video Transitions",
-            Transitions.All.Where(t => !t.Audio).Select(t => (t.Name, "SkyEditTransition", t.Type, "transition")).ToList()));
+            Transitions.All.Where(t => !t.Audio).Select(t => (t.Name, TimelineView.TransitionFormat, t.Type, "transition")).ToList()));
         sections.Add(("Audio Transitions",
-            Transitions.All.Where(t => t.Audio).Select(t => (t.Name, "SkyEditTransition", t.Type, "volume")).ToList()));
+            Transitions.All.Where(t => t.Audio).Select(t => (t.Name, TimelineView.TransitionFormat, t.Type, "volume")).ToList()));
         sections.Add(("Generators", new global::System.Collections.Generic.List<(string name, string kind, string arg, string icon)>
         {
-            ("Title", "SkyEditGenerator", "Title", "title"),
-            ("Color Matte", "SkyEditGenerator", "Color", "colormatte"),
-            ("Adjustment Layer", "SkyEditGenerator", "Adjustment", "adjustment"),
-            ("Black Video", "SkyEditGenerator", "Black", "film"),
+            ("Title", TimelineView.GeneratorFormat, "Title", "title"),
+            ("Color Matte", TimelineView.GeneratorFormat, "Color", "colormatte"),
+            ("Adjustment Layer", TimelineView.GeneratorFormat, "Adjustment", "adjustment"),
+            ("Black Video", TimelineView.GeneratorFormat, "Black", "film"),
         }));
 
         foreach (var (group, all) in sections)
@@ -74,8 +74,8 @@ public sealed class EffectsPanel : DockPanel
                     Padding = new Thickness(8, 5, 8, 5),
                     Background = Brushes.Transparent,
                     Cursor = System.Windows.Input.Cursors.Hand,
-                    ToolTip = kind == "SkyEditTransition" ? "Drag onto a cut, or double-click to apply at the selected clips' edges"
-                            : kind == "SkyEditGenerator"  ? "Drag onto the timeline"
+                    ToolTip = kind == TimelineView.TransitionFormat ? "Drag onto a cut, or double-click to apply at the selected clips' edges"
+                            : kind == TimelineView.GeneratorFormat  ? "Drag onto the timeline"
                             : "Drag onto a clip, or double-click to apply to the selected clips",
                 };
                 var sp = new StackPanel { Orientation = Orientation.Horizontal };
@@ -83,7 +83,7 @@ public sealed class EffectsPanel : DockPanel
                 sp.Children.Add(new TextBlock { Text = name, FontSize = 12.5, Foreground = UIx.R<Brush>("Text") });
                 // Tags a transition as default when it matches either the video or the audio
                 // default.
-                if (kind == "SkyEditTransition" && (arg == W.DefaultVideoTransition || arg == W.DefaultAudioTransition))
+                if (kind == TimelineView.TransitionFormat && (arg == W.DefaultVideoTransition || arg == W.DefaultAudioTransition))
                     sp.Children.Add(new TextBlock { Text = "  default", FontSize = 10.5, Foreground = UIx.R<Brush>("Accent"),
                         VerticalAlignment = VerticalAlignment.Center });
                 row.Child = sp;
@@ -111,7 +111,7 @@ public sealed class EffectsPanel : DockPanel
                     pressed = false;
                     DragDrop.DoDragDrop(row, new DataObject(kind, arg), DragDropEffects.Copy);
                 };
-                if (kind == "SkyEditTransition")
+                if (kind == TimelineView.TransitionFormat)
                 {
                     var menu = new ContextMenu();
                     // First throws if the type is not in Transitions.All; here it always is, since

@@ -14,7 +14,7 @@ public sealed class PlayheadLayer : FrameworkElement
         double x = System.Math.Round(Timeline.X(Frame)) + 0.5;
         // Nothing is drawn left of x=172 or past the right edge, so the marker never paints over
         // that left strip.
-        if (x < 172 || x > ActualWidth) return;
+        if (x < TimelineView.HeaderW || x > ActualWidth) return;
         dc.DrawLine(new Pen(Ph, 1.4), new Point(x, 28), new Point(x, ActualHeight));
         var g = new StreamGeometry();
         // Closed filled pentagon: flat top at y=4, sides down to y=16, point at y=28 where the

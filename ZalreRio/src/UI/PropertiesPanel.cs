@@ -513,7 +513,7 @@ public sealed class PropertiesPanel : DockPanel
         // the clip start back.
         menu.Items.Add(UIx.Item("Previous keyframe", () => { if (target() is Clip x && ClipParams.NeighbourKey(x, parms[0], LocalOf(x), false) is long f) W.SeekTo(x.Start + f, false); }, icon: "prevkey"));
         menu.Items.Add(UIx.Item("Next keyframe", () => { if (target() is Clip x && ClipParams.NeighbourKey(x, parms[0], LocalOf(x), true) is long f) W.SeekTo(x.Start + f, false); }, icon: "nextkey"));
-        foreach (var (name, e) in new[] { ("Easing: linear", 0), ("Easing: ease in / out", 1), ("Easing: hold", 2) })
+        foreach (var (name, e) in new[] { ("Easing: linear", Interp.Linear), ("Easing: ease in / out", Interp.Smooth), ("Easing: hold", Interp.Hold) })
             menu.Items.Add(UIx.Item(name, () => W.Do("Keyframe Easing", () =>
             {
                 if (target() is not Clip x) return false;

@@ -152,8 +152,8 @@ public sealed class TimelineView : FrameworkElement
         }
         if (S.InPoint != null || S.OutPoint != null)
         {
-            long o = S.InPoint ?? 0, co = S.OutPoint ?? S.Duration;
-            if (co > o) dc.DrawRectangle(B(0x0F5B8CFF), null, new Rect(X(o), RulerH, Math.Max(0, X(co) - X(o)), H));
+            long a = S.InPoint ?? 0, b = S.OutPoint ?? S.Duration;
+            if (b > a) dc.DrawRectangle(B(0x0F5B8CFF), null, new Rect(X(a), RulerH, Math.Max(0, X(b) - X(a)), H));
         }
         foreach (var row in rows)
         {
@@ -222,8 +222,7 @@ public sealed class TimelineView : FrameworkElement
         // Pushes are opacity and then a clip, and they are popped in reverse at the end of
         // DrawClip.
         dc.PushOpacity(alpha);
-        var geo = new RectangleGeometry(rect, 4, 4);
-        dc.PushClip(geo);
+        dc.PushClip(new RectangleGeometry(rect, 4, 4));
         dc.DrawRectangle(bgE, null, rect);
         // Thumbnails / waveform
         var item = Host!.Project.MediaById(c.MediaId);
@@ -280,7 +279,6 @@ public sealed class TimelineView : FrameworkElement
                 // half that height, less 1 px.
                 double midY = rect.Y + thumbH + (rect.Height - thumbH) / 2, amp = (rect.Height - thumbH) / 2 - 1;
                 double gain = ProjectIO.DbToGain(c.Volume);
-                double mid = midY;
                 // Map dB to a display height so normalised (≤0 dBFS) material reads as a full-height
                 // envelope while faint recordings keep their natural proportion.
                 const double Floor = 56; // dB shown as silence rather than a hairline
@@ -313,9 +311,9 @@ public sealed class TimelineView : FrameworkElement
                         // and t2 nearly coincide.
                         double g = overview.Max(t, t2 + 0.01);
                         double h = Height(g);
-                        var p = new Point(gx, mid - h);
+                        var p = new Point(gx, midY - h);
                         if (!first) { gc.BeginFigure(p, true, true); first = true; } else gc.LineTo(p, false, false);
-                        lower.Add(new Point(gx, mid + h));
+                        lower.Add(new Point(gx, midY + h));
                     }
                     // Walks the lower points backwards so the upper and lower edges form one
                     // closed outline.
@@ -580,7 +578,7 @@ public sealed class TimelineView : FrameworkElement
         }
         if (p.X < HeaderW) { HeaderClick(p); return; }
 
-        var hit = HitClip(p); var (clip, row, edgeL, edgeR) = hit;
+        var (clip, row, edgeL, edgeR) = HitClip(p);
         long frame = (long)Math.Round(FrameAtX(p.X));
         _downFrame = frame;
 
