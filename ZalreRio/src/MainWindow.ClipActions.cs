@@ -122,11 +122,11 @@ public partial class MainWindow
     /// <summary>Apply a browser item by its drag format: effect, transition or generator.</summary>
     public void ApplyFromBrowser(string format, string type)
     {
-        if (format == "SkyEditEffect") { ApplyEffect(type); return; }
+        if (format == TimelineView.EffectFormat) { ApplyEffect(type); return; }
         // First throws if the type is not a registered transition, so browser items must carry a
         // known type.
-        if (format == "SkyEditTransition") { ApplyTransitionToSelection(type, Transitions.All.First(t => t.Type == type).Audio); return; }
-        if (format == "SkyEditGenerator") AddGenerator(type, null, Playhead);
+        if (format == TimelineView.TransitionFormat) { ApplyTransitionToSelection(type, Transitions.All.First(t => t.Type == type).Audio); return; }
+        if (format == TimelineView.GeneratorFormat) AddGenerator(type, null, Playhead);
     }
 
     /// <summary>
@@ -275,11 +275,10 @@ public partial class MainWindow
         Do("Add Title", () =>
         {
             Track tr = FreeVideoTrack(at, len, null);
-            double size = Seq.Height / 9.0;
             var c = new Clip
             {
                 Kind = ClipKind.Title, Name = "Title", Start = at, Length = len,
-                Title = new TitleStyle { Text = "Your title", Size = Math.Round(size) },
+                Title = new TitleStyle { Text = "Your title", Size = Math.Round(Seq.Height / 9.0) },
                 PosX = Math.Round(seqPoint.X - Seq.Width / 2.0), PosY = Math.Round(seqPoint.Y - Seq.Height / 2.0)
             };
             tr.Clips.Add(c); tr.Sort(); id = c.Id;

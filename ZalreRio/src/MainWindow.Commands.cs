@@ -66,8 +66,8 @@ public partial class MainWindow
 				// media is only imported to the bin.
 				if (imported.Count > 0) DropMedia(imported, track, frame, false);
 				break;
-			case "SkyEditGenerator": AddGenerator(type, track, frame); break;
-			case "SkyEditEffect":
+			case TimelineView.GeneratorFormat: AddGenerator(type, track, frame); break;
+			case TimelineView.EffectFormat:
 				// Dropping on a clip that is part of the selection applies the effect to the whole
 				// selection. Otherwise only that clip gets it.
 				var targets = Selection.Contains(clip.Id) ? SelectedClips() : new List<Clip> { clip };
@@ -78,7 +78,7 @@ public partial class MainWindow
 				foreach (var k in Seq.Linked(clip)) Selection.Add(k.Id);
 				SelectionChanged();
 				break;
-			case "SkyEditTransition":
+			case TimelineView.TransitionFormat:
 				ApplyTransitionAt(type, clip, frame);
 				break;
 		}
@@ -263,7 +263,7 @@ public partial class MainWindow
 			P = loaded;
 			// The path is kept only for current-format .skyedit files. Otherwise ProjectPath is
 			// null, so the next Save goes through Save As and the old file is not overwritten.
-			ProjectPath = Path.GetExtension(path).Equals(".skyedit", StringComparison.OrdinalIgnoreCase) && loaded.Version >= 2
+			ProjectPath = Path.GetExtension(path).Equals(ProjectIO.Ext, StringComparison.OrdinalIgnoreCase) && loaded.Version >= 2
 				&& !IsLegacy(path) ? path : null;
 			if (ProjectPath == null) P.Name = Path.GetFileNameWithoutExtension(path) + " (converted)";
 			_hist.Clear(); Selection.Clear();
@@ -301,8 +301,8 @@ public partial class MainWindow
 	bool SaveAs()
 	{
 		var d = new Microsoft.Win32.SaveFileDialog { Filter = "ZalreRio project (*.skyedit)|*.skyedit",
-			FileName = (ProjectPath != null ? Path.GetFileNameWithoutExtension(ProjectPath) : P.Name.Replace(" (converted)", "")) + ".skyedit",
-			DefaultExt = ".skyedit" };
+			FileName = (ProjectPath != null ? Path.GetFileNameWithoutExtension(ProjectPath) : P.Name.Replace(" (converted)", "")) + ProjectIO.Ext,
+			DefaultExt = ProjectIO.Ext };
 		if (d.ShowDialog(this) != true) return false;
 		// Save now takes the ProjectPath branch, so the two calls don't recurse.
 		ProjectPath = d.FileName; return Save();

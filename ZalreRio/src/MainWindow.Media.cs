@@ -96,7 +96,7 @@ public partial class MainWindow
             {
                 // A project file in the list opens that project and ends the import. Any other
                 // paths passed alongside it are ignored, and nothing is returned.
-                if (p.EndsWith(".skyedit", StringComparison.OrdinalIgnoreCase)) { OpenProject(p, false); return []; }
+                if (p.EndsWith(ProjectIO.Ext, StringComparison.OrdinalIgnoreCase)) { OpenProject(p, false); return []; }
                 files.Add(p);
             }
         }
@@ -131,7 +131,7 @@ public partial class MainWindow
             catch (Exception ex)
             {
                 lock (failed) failed.Add(Path.GetFileName(f) + " — " + ex.Message);
-                return (MediaItem)null;
+                return null;
             }
             finally { gate.Release(); }
         }));

@@ -30,8 +30,7 @@ namespace ZalreRio
         /// </summary>
         static long Rescale(long f, FrameRate oldRate, FrameRate newRate)
         {
-            double sec = oldRate.FrameToSeconds(f);
-            return newRate.SecondsToFrame(sec);
+            return newRate.SecondsToFrame(oldRate.FrameToSeconds(f));
         }
 
         static void Slog(string s, System.Collections.Generic.List<string> log)
@@ -103,7 +102,7 @@ namespace ZalreRio
         void MenuZoomOut_Click(object s, RoutedEventArgs e) { _timeline.ZoomAround(1 / 1.5, 272); _zoomSync(); }
         void MenuFit_Click(object s, RoutedEventArgs e) { _timeline.ZoomToFit(); _zoomSync(); }
 
-        void MenuSpeed_Click(object s, RoutedEventArgs e) { var c = PrimarySelected; if (c != null) SetSpeed(c.Speed, !c.Reverse, true); }
+        void MenuReverse_Click(object s, RoutedEventArgs e) { var c = PrimarySelected; if (c != null) SetSpeed(c.Speed, !c.Reverse, true); }
         void MenuFitClip_Click(object s, RoutedEventArgs e) => FitClip(false);
         void MenuFill_Click(object s, RoutedEventArgs e) => FitClip(true);
         void MenuFadeIn_Click(object s, RoutedEventArgs e) => AudioFade(true);
@@ -161,8 +160,8 @@ namespace ZalreRio
                 if (Seq == null) return;
                 // The project and sequence are captured together with the playhead before the
                 // dialog opens, so the saved frame matches the moment the command was chosen.
-                var start = Snapshot();
-                var p = start.Item1; var s = start.Item2; long f = Playhead;
+                var snap = Snapshot();
+                var p = snap.Item1; var s = snap.Item2; long f = Playhead;
                 // Without a saved project there is no project folder, so the dialog starts in the
                 // user's Pictures folder.
                 string dir = ProjectPath != null ? Path.GetDirectoryName(ProjectPath) : Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);

@@ -131,7 +131,7 @@ public partial class MainWindow
                     var end = Convert(c.End);
                     // Rounding can collapse a very short clip to zero frames, so its length is
                     // kept at a minimum of one frame.
-                    c.Start = Convert(c.Start); c.Length = Math.Max(1, end - c.Start);
+                    c.Start = Convert(c.Start); c.Length = Math.Max(Edit.MinLength, end - c.Start);
                     foreach (var list in c.Keys.Values) foreach (var k in list) k.Frame = Convert(k.Frame);
                     if (c.In != null) c.In.Frames = Math.Max(1, Convert(c.In.Frames));
                     if (c.Out != null) c.Out.Frames = Math.Max(1, Convert(c.Out.Frames));
@@ -316,7 +316,7 @@ public partial class MainWindow
         // The pending range is read by the drop handler during DoDragDrop. The finally block
         // clears it even if the drag throws.
         _pendingSourceRange = (start, len, video, audio);
-        var d = new DataObject("SkyEditMedia", _srcMedia.Id);
+        var d = new DataObject(TimelineView.MediaFormat, _srcMedia.Id);
         // This marker tells a drop to use the pending range instead of the whole media item.
         d.SetData("SkySourceRange", "1");
         try { DragDrop.DoDragDrop(_srcMon, d, DragDropEffects.Copy); }

@@ -52,9 +52,9 @@ public partial class MainWindow : Window, UI.ITimelineHost
     /// </summary>
     List<(Clip c, int originTrack, TrackKind kind)> _clipboard = [];
     /// <summary>
-    /// The key is a string; the marks hold an optional in and out, plus a third value named seq.
+    /// The key is a string; the marks hold an optional in and out, plus a third value named playhead.
     /// </summary>
-    readonly Dictionary<string, (long? i, long? o, long seq)> _srcMarks = [];
+    readonly Dictionary<string, (long? i, long? o, long playhead)> _srcMarks = [];
 
     public Project P { get; private set; } = new();
     readonly History _hist = new();
@@ -119,7 +119,7 @@ public partial class MainWindow : Window, UI.ITimelineHost
             var args = App.StartupFiles;
             // The first .skyedit argument wins, checked without regard to case; other files are
             // then ignored instead of imported alongside it.
-            var project = args.FirstOrDefault(f => f.EndsWith(".skyedit", StringComparison.OrdinalIgnoreCase));
+            var project = args.FirstOrDefault(f => f.EndsWith(ProjectIO.Ext, StringComparison.OrdinalIgnoreCase));
             if (project != null) OpenProject(project);
             else if (args.Length > 0) _ = Import(args);
             else ShowHome();
@@ -170,8 +170,8 @@ public partial class MainWindow : Window, UI.ITimelineHost
             while (P.Media.Any(m => !m.Rt.Ready && !m.Missing && !m.Rt.Status.StartsWith("Couldn't"))) await Task.Delay(200);
             line("prepared");
             // First throws when no sample is a video with audio; the catch then logs FAIL.
-            var img = P.Media.First(m => m.Kind == Core.MediaKind.Video && m.HasAudio);
-            InsertAtPlayhead(img);
+            var video = P.Media.First(m => m.Kind == Core.MediaKind.Video && m.HasAudio);
+            InsertAtPlayhead(video);
             line($"inserted: clips={Seq.AllClips.Count()} dur={Seq.Duration}");
             SeekTo(Seq.Duration / 2, false);
             AddEdit();
@@ -194,8 +194,7 @@ public partial class MainWindow : Window, UI.ITimelineHost
             var (proj, seq) = Snapshot();
             await Exporter.Run(proj, seq, new ExportSettings { Path = outPath, Width = seq.Width, Height = seq.Height });
             line($"exported {new FileInfo(outPath).Length / 1024} KB");
-            string pj = Path.Combine(Path.GetTempPath(), "SkyEditSelfTest.skyedit");
-            ProjectPath = pj; Save();
+            ProjectPath = Path.Combine(Path.GetTempPath(), "SkyEditSelfTest.skyedit"); Save();
             line("saved; PASS");
         }
         catch (Exception e) { line("FAIL " + e); }
@@ -320,8 +319,8 @@ public partial class MainWindow : Window, UI.ITimelineHost
         view.Items.Add(new Separator());
         // Each zoom step scales pixels per frame by 1.4, so Zoom In then Zoom Out returns to the
         // start value.
-        view.Items.Add(Item("Zoom In", () => { _timeline.ZoomAround(1.4, Math.Clamp(_timeline.X(Playhead), 172, _timeline.ActualWidth)); _zoomSync(); }, "="));
-        view.Items.Add(Item("Zoom Out", () => { _timeline.ZoomAround(1 / 1.4, Math.Clamp(_timeline.X(Playhead), 172, _timeline.ActualWidth)); _zoomSync(); }, "-"));
+        view.Items.Add(Item("Zoom In", () => { _timeline.ZoomAround(1.4, Math.Clamp(_timeline.X(Playhead), TimelineView.HeaderW, _timeline.ActualWidth)); _zoomSync(); }, "="));
+        view.Items.Add(Item("Zoom Out", () => { _timeline.ZoomAround(1 / 1.4, Math.Clamp(_timeline.X(Playhead), TimelineView.HeaderW, _timeline.ActualWidth)); _zoomSync(); }, "-"));
         view.Items.Add(Item("Zoom to Fit", () => { _timeline.ZoomToFit(); _zoomSync(); }, "\\"));
 
         var help = TopMenu("Help");

@@ -92,7 +92,7 @@ public partial class MainWindow
             double playheadX = _timeline.X(Playhead);
             // 172 is the left edge of the track area, past the track headers; the scrollbar margin
             // and the clock's scroll check use the same offset.
-            double anchor = playheadX > 172 && playheadX < _timeline.ActualWidth ? playheadX : 172;
+            double anchor = playheadX > TimelineView.HeaderW && playheadX < _timeline.ActualWidth ? playheadX : TimelineView.HeaderW;
             // The slider value is ln(pixels per frame), so Exp gives the target density and
             // dividing by the current one gives the zoom factor, e.g. from 4 px/frame to slider
             // value ln 8 is a factor of 2.
@@ -119,7 +119,7 @@ public partial class MainWindow
         root.Children.Add(div);
 
         // Bottom: the timeline's horizontal scroll.
-        _hscroll = new ScrollBar { Orientation = Orientation.Horizontal, Height = 12, Margin = new Thickness(172, 0, 0, 2), Minimum = 0 };
+        _hscroll = new ScrollBar { Orientation = Orientation.Horizontal, Height = 12, Margin = new Thickness(TimelineView.HeaderW, 0, 0, 2), Minimum = 0 };
         // Scroll fires only on user interaction; the clock sets Value every tick, and that doesn't
         // come back here.
         _hscroll.Scroll += (_, _) =>
@@ -167,9 +167,9 @@ public partial class MainWindow
         if (seq == null) return 1;
         // The monitor width is converted to device pixels and never taken below 1280, so a small
         // or not yet laid out monitor still allows a sharp preview.
-        double area = Math.Max(_previewFloorW, _progMon.View.ActualWidth * (PresentationSource.FromVisual(this)?.CompositionTarget?.TransformToDevice.M11 ?? 1));
+        double monitorW = Math.Max(_previewFloorW, _progMon.View.ActualWidth * (PresentationSource.FromVisual(this)?.CompositionTarget?.TransformToDevice.M11 ?? 1));
         foreach (int d in new[] { 1, 2, 4, 8 })
-            if (seq.Width / d <= Math.Max(1920, area) && (long)seq.Width * seq.Height / (d * d) <= 2304000L)
+            if (seq.Width / d <= Math.Max(1920, monitorW) && (long)seq.Width * seq.Height / (d * d) <= 2304000L)
                 return d;
         return 8;
     }
@@ -362,7 +362,7 @@ public partial class MainWindow
         {
             seq.Playhead = pf;
             double x = _timeline.X(pf);
-            if (x > _timeline.ActualWidth - 20 || x < 172)
+            if (x > _timeline.ActualWidth - 20 || x < TimelineView.HeaderW)
             {
                 // When the playhead leaves the visible tracks, the view is scrolled so the
                 // playhead sits 10 pixels in from the left edge of the tracks.
@@ -409,7 +409,7 @@ public partial class MainWindow
         }
 
         // Scroll range follows the composition length.
-        double viewFrames = Math.Max(1, (_timeline.ActualWidth - 172) / seq.PixelsPerFrame);
+        double viewFrames = Math.Max(1, (_timeline.ActualWidth - TimelineView.HeaderW) / seq.PixelsPerFrame);
         // The range reaches half a view past the later of the end and the playhead, so there is
         // always room to scroll past the last clip.
         double max = Math.Max(0, Math.Max(seq.Duration, seq.Playhead) + viewFrames * 0.5 - viewFrames);
@@ -431,8 +431,7 @@ public partial class MainWindow
         if (now - _lastPerf > 500)
         {
             _lastPerf = now;
-            string res = $"{_prog.W}×{_prog.H}";
-            PerfText.Text = $"Preview {res}  ·  render {_prog.RenderMs:0.0} ms  ·  " +
+            PerfText.Text = $"Preview {_prog.W}×{_prog.H}  ·  render {_prog.RenderMs:0.0} ms  ·  " +
                             $"{(Selection.Count > 0 ? Selection.Count + " selected  ·  " : "")}" +
                             $"{(_prog.Status.Length > 0 ? _prog.Status : "")}";
         }

@@ -12,7 +12,7 @@ public partial class MainWindow : ITimelineHost
 {
     int _previewMode;
     Sequence _srcSeq;
-    (double in_, double out_, bool markers, bool autoplay)? _pendingSourceRange;
+    (double in_, double out_, bool video, bool audio)? _pendingSourceRange;
     Button _resButton;
     public string ProjectPath;
     bool _dirty;

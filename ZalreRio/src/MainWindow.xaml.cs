@@ -179,8 +179,8 @@ public partial class MainWindow : Window, ITimelineHost
 
             // Timeline zoom: = in, - out, \ fit
             case Key.OemMinus:
-            case Key.Subtract: _timeline.ZoomAround(1 / 1.5, Math.Clamp(_timeline.X(Playhead), 172, _timeline.ActualWidth)); _zoomSync(); break;
-            case Key.OemPlus: case Key.Add: _timeline.ZoomAround(1.5, Math.Clamp(_timeline.X(Playhead), 172, _timeline.ActualWidth)); _zoomSync(); break;
+            case Key.Subtract: _timeline.ZoomAround(1 / 1.5, Math.Clamp(_timeline.X(Playhead), TimelineView.HeaderW, _timeline.ActualWidth)); _zoomSync(); break;
+            case Key.OemPlus: case Key.Add: _timeline.ZoomAround(1.5, Math.Clamp(_timeline.X(Playhead), TimelineView.HeaderW, _timeline.ActualWidth)); _zoomSync(); break;
             case Key.OemPipe: _timeline.ZoomToFit(); _zoomSync(); break;
 
             // Maximise the monitors.
