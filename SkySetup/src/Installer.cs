@@ -14,7 +14,7 @@ namespace SkySetup
         public bool StartMenuShortcut = true;
         public bool AssociateProject = true;
         /// <summary>Adds "Edit with ZalreRio" to the context menu of video files.</summary>
-        public bool OpenWithImages = true;
+        public bool OpenWithVideos = true;
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ namespace SkySetup
             foreach (var ext in VideoExt)
             {
                 string verb = Classes + @"SystemFileAssociations\" + ext + @"\shell\" + Verb;
-                if (o.OpenWithImages)
+                if (o.OpenWithVideos)
                 {
                     SetKey(verb, null, "Edit with ZalreRio");
                     SetKey(verb, "Icon", exe);

@@ -301,7 +301,7 @@ namespace SkySetup
                 content.Children.Add(Toggle("Create a desktop shortcut", _opt.DesktopShortcut, v => _opt.DesktopShortcut = v));
                 content.Children.Add(Toggle("Add to the Start menu", _opt.StartMenuShortcut, v => _opt.StartMenuShortcut = v));
                 content.Children.Add(Toggle("Open .skyedit projects with ZalreRio", _opt.AssociateProject, v => _opt.AssociateProject = v));
-                content.Children.Add(Toggle("Add “Edit with ZalreRio” to videos", _opt.OpenWithImages, v => _opt.OpenWithImages = v));
+                content.Children.Add(Toggle("Add “Edit with ZalreRio” to videos", _opt.OpenWithVideos, v => _opt.OpenWithVideos = v));
 
                 // size hint
                 long size = 0;
@@ -375,7 +375,7 @@ namespace SkySetup
             // Progress<T> captures the UI synchronization context here, so the callback runs on
             // the UI thread even though Install and Uninstall report from a pool thread. p is a
             // fraction from 0 to 1; for example p = 0.375 shows "37%" because the cast truncates.
-            var prog = new Progress<(double p, string m)>(v =>
+            IProgress<(double p, string m)> ip = new Progress<(double p, string m)>(v =>
             {
                 status.Text = v.m;
                 // The target width is a share of the track's laid-out width, so a report that
@@ -385,7 +385,6 @@ namespace SkySetup
                 fill.BeginAnimation(FrameworkElement.WidthProperty, new DoubleAnimation(w, TimeSpan.FromMilliseconds(180)));
                 pct.Text = string.Format("{0}%", (int)(v.p * 100));
             });
-            IProgress<(double p, string m)> ip = prog;
 
             Exception error = null;
             // The install work runs off the UI thread so the animations and progress updates keep
