@@ -64,7 +64,7 @@ public static class ProjectIO
                 {
                     c.Effects ??= new();
                     c.Keys ??= new();
-                    // Speed must be finite and positive because TimePerFrame divides by it.
+                    // Speed must be finite and positive because Edit.MaxLength divides by it.
                     if (c.Speed <= 0 || !double.IsFinite(c.Speed)) c.Speed = 1;
                     if (c.Length < 1) c.Length = 1;
                     if (c.Start < 0) c.Start = 0;
